@@ -1,0 +1,65 @@
+using Act.Security.Cryptography;
+using Microsoft.Win32;
+
+namespace ActOutlookAddIn.Services
+{
+    /// <summary>
+    /// Reads the stored database credentials.
+    /// </summary>
+    static class Crypto
+    {
+        /// <summary>
+        /// Decrypt given encrypted text.
+        /// </summary>
+        /// <param name="inPassword">   Encrypted text to decrypt. </param>
+        /// <returns>
+        /// Plain text.
+        /// </returns>
+        internal static string Decrypt(string inPassword)
+        {
+            // Decryption goes through a Security instance that is first passed to
+            // DebugHelper.InitDebugSession by reference, so that call may replace or configure it
+            // before use.
+            var encrypt = new Security();
+            DebugHelper.InitDebugSession(ref encrypt);
+
+            return encrypt.Decrypt(inPassword);
+        }
+
+        internal static object GetAuthBundle()
+        {
+            dynamic authBundle = new System.Dynamic.ExpandoObject();
+            // Only address book entry 1 is read here; if the key is absent the bundle comes back
+            // with none of its members set.
+            RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\ACT\\APFWOutlookAddressBooks\\1");// Crypto - during initialization - defaults always will be 1.
+            if (key == null) return authBundle;
+
+            object user = key.GetValue("user");
+            string User = (user != null) ? user.ToString() : string.Empty;
+
+            // A missing password value is still passed to Decrypt as an empty string.
+            user = key.GetValue("password");
+            string password = (user != null) ? user.ToString() : string.Empty;
+            password = Decrypt(password);
+
+            user = key.GetValue("host");
+            string host = (user != null) ? user.ToString() : string.Empty;
+
+            user = key.GetValue("database");
+            string database = (user != null) ? user.ToString() : string.Empty;
+
+            user = key.GetValue("WebAPIURL");
+            string WebAPIURL = (user != null) ? user.ToString() : string.Empty;
+
+            // Every member except a missing key falls back to an empty string, so callers see
+            // empty text rather than null.
+            authBundle.User = User;
+            authBundle.Password = password;
+            authBundle.Host = host;
+            authBundle.Database = database;
+            authBundle.WebAPIUrl = WebAPIURL;
+
+            return authBundle;
+        }
+    }
+}

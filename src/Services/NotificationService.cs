@@ -1,0 +1,83 @@
+using ActOutlookAddIn.Dialogs;
+using System;
+using System.Collections.Generic;
+using System.Security.Policy;
+using System.Windows.Forms;
+
+namespace ActOutlookAddIn.Services
+{
+    /// <summary>
+    /// Each toast is tracked by its Key until closed, so the form stays referenced while shown.
+    /// </summary>
+    public class NotificationService : INotificationService
+    {
+        public NotificationService()
+        {
+        }
+
+        /// <summary>
+        /// Show a toast style notification window.
+        /// </summary>
+        /// <param name="title"></param>
+        /// <param name="message"></param>
+        public void ShowNotification(string title, string message)
+        {
+            // Setup this notification
+            var toast = new ToastForm(title, message)
+            {
+                TopMost = true
+            };
+            // The Closed handler removes and disposes the form; without it entries would pile up
+            // in the dictionary.
+            toast.FormClosed += Form_FormClosed;
+
+            // Add window to the notification list
+            _notifications.Add(toast.Key, toast);
+
+            // Show notification window(s)
+            toast.ShowNotifications();
+        }
+
+        /// <summary>
+        /// Add throws on a duplicate Key, so two live toasts must never share a Key.
+        /// </summary>
+        private readonly Dictionary<String, Form> _notifications = new Dictionary<string, Form>();
+
+        /// <summary>
+        /// When a toast notification window is closed, remove it from the notification list.
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        private void Form_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            var form = sender as ToastForm;
+
+            // If my toast is valid, remove it from notification list
+            if (form == null) return;
+
+            _notifications.Remove(form.Key);
+            form.Dispose();
+        }
+
+        /// <summary>
+        /// Only the latest failed-to-connect form is held; showing a second one overwrites the
+        /// reference before the first closes.
+        /// </summary>
+        private FailedToConnectMessageForm _unableToShow;
+        public void ShowUnableToConnectNotification()
+        {
+            _unableToShow = new FailedToConnectMessageForm();
+            _unableToShow.Closed += _unableToShow_Closed;
+            _unableToShow.Show();
+        }
+
+        private void _unableToShow_Closed(object sender, EventArgs e)
+        {
+            // The handler uses the field rather than sender, so it disposes whichever form the
+            // field holds at that moment.
+            _unableToShow.Closed -= _unableToShow_Closed;
+            _unableToShow.Dispose();
+            _unableToShow = null;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace ActOutlookAddIn
+{
+    public class Utility
+    {
+        /// <summary>
+        /// Empty class: it has no members, and the constructor does nothing.
+        /// </summary>
+        public Utility()
+        {
+        }
+    }
+}
