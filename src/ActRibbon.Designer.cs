@@ -431,9 +431,9 @@ namespace ActOutlookAddIn
                 {
                     foreach (var email in enumerator)
                     {
-                        var origin = (email.MailItemRootFolder == OlDefaultFolders.olFolderSentMail)
-                                ? Services.EmailOrigination.Outbound
-                                : Services.EmailOrigination.Inbound;
+                        var origin = (email.MailItemRootFolder == OutlookApplication.MailItemRootFolder.Sent)
+                                ? Services.EmailOrigination.Sent
+                                : Services.EmailOrigination.Recieved;
                         var result = activities.AddContactHistory(origin, contacts, email, historyOption, preferences.AdminAllowEmailAttachments, preferences.HistoryAttachIsPrivate, false).Result;
                         if (!string.IsNullOrEmpty(result))
                         {
@@ -538,9 +538,9 @@ namespace ActOutlookAddIn
 
             var activities = ActiveDatabase.Activities;
 
-            Services.EmailOrigination origin = (mailItem.MailItemRootFolder == OlDefaultFolders.olFolderSentMail)
-                    ? Services.EmailOrigination.Outbound
-                    : Services.EmailOrigination.Inbound;
+            Services.EmailOrigination origin = (mailItem.MailItemRootFolder == OutlookApplication.MailItemRootFolder.Sent)
+                    ? Services.EmailOrigination.Sent
+                    : Services.EmailOrigination.Recieved;
 
             var result = activities.AddHistory(origin, contacts.Matched, mailItem, wrapper.HistoryType, wrapper.AdminAllowEmailAttachments, wrapper.HistoryAttachIsPrivate, false).Result;
             CreateStatus status = CreateStatus.Create;

@@ -1,4 +1,4 @@
-using OutlookApplication;
+using static ActOutlookAddIn.OutlookApplication;
 using System.Collections.Generic;
 using Microsoft.Office.Interop.Outlook;
 using ActOutlookAddIn.Commands;

@@ -1,7 +1,7 @@
 using Act.WebAPI;
 using Act.WebAPI.Contracts;
 using ActOutlookAddIn.Services;
-using OutlookApplication;
+using static ActOutlookAddIn.OutlookApplication;
 using System.Collections.Generic;
 
 namespace ActOutlookAddIn

@@ -1,4 +1,4 @@
-using OutlookApplication;
+using static ActOutlookAddIn.OutlookApplication;
 using System;
 using System.Collections;
 using System.Collections.Generic;

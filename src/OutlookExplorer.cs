@@ -18,6 +18,23 @@ namespace ActOutlookAddIn
         public event EventHandler Close;
         public event EventHandler<InvalidateEventArgs> InvalidateControl;
 
+        public OutlookExplorer(Explorer explorer)
+        {
+            m_Explorer = explorer;
+            m_Explorer.FolderSwitch += OutlookExplorer_FolderSwitch;
+            m_Explorer.SelectionChange += OutlookExplorer_SelectionChange;
+            m_Explorer.Close += OutlookExplorer_Close;
+            InvalidateControl += OutlookExplorer_InvalidateControl;
+        }
+
+        void OutlookExplorer_Close()
+        {
+            m_Explorer.FolderSwitch -= OutlookExplorer_FolderSwitch;
+            m_Explorer.SelectionChange -= OutlookExplorer_SelectionChange;
+            m_Explorer.Close -= OutlookExplorer_Close;
+            Close?.Invoke(this, EventArgs.Empty);
+        }
+
         public class InvalidateEventArgs : EventArgs
         {
             private readonly string m_ControlID;

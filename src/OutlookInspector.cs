@@ -21,6 +21,22 @@ namespace ActOutlookAddIn
         public event EventHandler Close;
         public event EventHandler<InvalidateEventArgs> InvalidateControl;
 
+        public OutlookInspector(Inspector inspector)
+        {
+            m_Inspector = inspector;
+            m_Mail = inspector.CurrentItem as MailItem;
+            m_Appointment = inspector.CurrentItem as AppointmentItem;
+            m_Contact = inspector.CurrentItem as ContactItem;
+            m_Inspector.Close += OutlookInspector_Close;
+            InvalidateControl += OutlookInspector_InvalidateControl;
+        }
+
+        void OutlookInspector_Close()
+        {
+            m_Inspector.Close -= OutlookInspector_Close;
+            Close?.Invoke(this, EventArgs.Empty);
+        }
+
         public class InvalidateEventArgs : EventArgs
         {
             private readonly string m_ControlID;

@@ -46,4 +46,12 @@ namespace ActOutlookAddIn.Annotations
         /// </summary>
         WithMembers = Itself | Members
     }
+
+    /// <summary>
+    /// Marks the method that raises PropertyChanged with the name of the property that changed.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+    }
 }

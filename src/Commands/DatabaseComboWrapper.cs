@@ -13,6 +13,14 @@ namespace ActOutlookAddIn.Commands
         private RibbonDropDown _databaseCombo;
         private IActRibbon _ribbon;
 
+        public DatabaseComboWrapper(RibbonDropDown databaseCombo, IActRibbon ribbon)
+        {
+            _databaseCombo = databaseCombo;
+            _ribbon = ribbon;
+            _databaseCombo.SelectionChanged += DatabaseCombo_SelectionChanged;
+            Configure();
+        }
+
         private void Configure()
         {
             var db = ServiceContainer.Current.Get<IActDatabaseService>();

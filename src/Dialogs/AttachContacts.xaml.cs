@@ -35,8 +35,8 @@ namespace ActOutlookAddIn.Dialogs
       new List<string>()
       { 
         Properties.Resources.Preferences_All,
-        Resources.Companies,
-        Resources.Groups
+        Properties.Resources.Companies,
+        Properties.Resources.Groups
       };
 
     public BindingList<Contact> SelectedContacts { get; set; } = new BindingList<Contact>();

@@ -73,24 +73,24 @@ namespace ActOutlookAddIn.Dialogs
 
         void InitializeStrings()
         {
-            lblCompany.Content = Resources.CompanyLabel;
-            lblContact.Content = Resources.ContactLabel;
-            lblTitle.Content = Resources.TitleLabel;
-            lblPhone.Content = Resources.PhoneLabel;
-            lblAddress.Content = Resources.AddressLabel;
-            lblAddress2.Content = Resources.Address2Label;
-            lblCity.Content = Resources.CityLabel;
-            lblState.Content = Resources.State_Label;
-            lblZipCode.Content = Resources.ZipCodeLabel;
-            lblCountry.Content = Resources.CountryLabel;
-            lblMobile.Content = Resources.MobileLabel;
-            lblFax.Content = Resources.FaxLabel;
-            lblEmail.Content = Resources.EmailLabel;
-            lblWebsite.Content = Resources.WebsiteLabel;
-            cbPrivate.Content = Resources.PrivateCheck;
-            btnOK.Content = Resources.ActRibbon_CreateContact;
-            btnCancel.Content = Resources.CancelButton;
-            lblCreateContact.Content = Resources.ActRibbon_CreateContact;
+            lblCompany.Content = Properties.Resources.CompanyLabel;
+            lblContact.Content = Properties.Resources.ContactLabel;
+            lblTitle.Content = Properties.Resources.TitleLabel;
+            lblPhone.Content = Properties.Resources.PhoneLabel;
+            lblAddress.Content = Properties.Resources.AddressLabel;
+            lblAddress2.Content = Properties.Resources.Address2Label;
+            lblCity.Content = Properties.Resources.CityLabel;
+            lblState.Content = Properties.Resources.State_Label;
+            lblZipCode.Content = Properties.Resources.ZipCodeLabel;
+            lblCountry.Content = Properties.Resources.CountryLabel;
+            lblMobile.Content = Properties.Resources.MobileLabel;
+            lblFax.Content = Properties.Resources.FaxLabel;
+            lblEmail.Content = Properties.Resources.EmailLabel;
+            lblWebsite.Content = Properties.Resources.WebsiteLabel;
+            cbPrivate.Content = Properties.Resources.PrivateCheck;
+            btnOK.Content = Properties.Resources.ActRibbon_CreateContact;
+            btnCancel.Content = Properties.Resources.CancelButton;
+            lblCreateContact.Content = Properties.Resources.ActRibbon_CreateContact;
         }
 
         /// <summary>

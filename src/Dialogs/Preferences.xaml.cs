@@ -78,28 +78,28 @@ namespace ActOutlookAddIn.Dialogs
                 chkQACreateMissingContacts.IsChecked = preferences.CreateMissingContacts;
                 chkQAExcludeMyRecordForContacts.IsChecked = preferences.ExcludeMyRecordForContacts;
 
-                lblTitle.Content = Resources.Preferences_lblTitle;
-                tabAutoAttach.Header = Resources.Preferences_tabAutoAttach;
-                txtAAGuideText.Text = Resources.Preferences_txtAAGuideText;
-                lblAASentHistoryType.Text = Resources.Preferences_lblAASentHistoryType;
-                chkAASentHistoryIsPrivate.Content = Resources.Preferences_Private;
-                chkAASentExcludeMyRecord.Content = Resources.Preference_ExcludeMyRecord;
-                chkAutoNotifyNonExisting.Content = Resources.Preference_NotifyMissing;
-                chkQACreateMissingContacts.Content = Resources.Preferences_chkQACreateMissingContacts;
-                chkQAExcludeMyRecordForContacts.Content = Resources.Preference_ExcludeMyRecord;
-                chkAARcvdHistoryIsPrivate.Content = Resources.Preferences_Private;
-                chkQAHistoryIsPrivate.Content = Resources.Preferences_Private;
-                lblAARcvdHistoryType.Text = Resources.Preferences_lblAARcvdHistoryType;
-                tabQuickAttach.Header = Resources.Preferences_tabQuickAttach;
-                txtQAHistoryGuideText.Text = Resources.Preferences_txtQAHistoryGuideText;
-                lblQAHistoryType.Content = Resources.Preferences_lblQAHistoryType;
-                txtQAContactGuideText.Text = Resources.Preferences_txtQAContactGuideText;
-                lblQAContactsToBeAttached.Content = Resources.Preferences_lblQAContactsToBeAttached;
-                btnOK.Content = Resources.Preferences_btnOK;
-                btnCancel.Content = Resources.AttachContacts_btnCancel;
+                lblTitle.Content = Properties.Resources.Preferences_lblTitle;
+                tabAutoAttach.Header = Properties.Resources.Preferences_tabAutoAttach;
+                txtAAGuideText.Text = Properties.Resources.Preferences_txtAAGuideText;
+                lblAASentHistoryType.Text = Properties.Resources.Preferences_lblAASentHistoryType;
+                chkAASentHistoryIsPrivate.Content = Properties.Resources.Preferences_Private;
+                chkAASentExcludeMyRecord.Content = Properties.Resources.Preference_ExcludeMyRecord;
+                chkAutoNotifyNonExisting.Content = Properties.Resources.Preference_NotifyMissing;
+                chkQACreateMissingContacts.Content = Properties.Resources.Preferences_chkQACreateMissingContacts;
+                chkQAExcludeMyRecordForContacts.Content = Properties.Resources.Preference_ExcludeMyRecord;
+                chkAARcvdHistoryIsPrivate.Content = Properties.Resources.Preferences_Private;
+                chkQAHistoryIsPrivate.Content = Properties.Resources.Preferences_Private;
+                lblAARcvdHistoryType.Text = Properties.Resources.Preferences_lblAARcvdHistoryType;
+                tabQuickAttach.Header = Properties.Resources.Preferences_tabQuickAttach;
+                txtQAHistoryGuideText.Text = Properties.Resources.Preferences_txtQAHistoryGuideText;
+                lblQAHistoryType.Content = Properties.Resources.Preferences_lblQAHistoryType;
+                txtQAContactGuideText.Text = Properties.Resources.Preferences_txtQAContactGuideText;
+                lblQAContactsToBeAttached.Content = Properties.Resources.Preferences_lblQAContactsToBeAttached;
+                btnOK.Content = Properties.Resources.Preferences_btnOK;
+                btnCancel.Content = Properties.Resources.AttachContacts_btnCancel;
 
-                txtRecordAccept.Text = Resources.Preferences_txtRecordAccept_Text;
-                lblAutoAddActivityAction.Text = Resources.Preferences_lblAutoAddActivityAction_Text;
+                txtRecordAccept.Text = Properties.Resources.Preferences_txtRecordAccept_Text;
+                lblAutoAddActivityAction.Text = Properties.Resources.Preferences_lblAutoAddActivityAction_Text;
                 _log.LogDebug("<<InitializeStrings");
             }
             catch (Exception ex)

@@ -1,0 +1,43 @@
+/* Stand-in for the Windows libraries ole32, Kernel32 and user32, for running the add-in under
+ * Mono. It hands out a minimal IUnknown for CoCreateInstance (the base of the Outlook stand-in's
+ * COM objects), registers the stand-in's ComObject constructor as a no-op internal call, answers
+ * GetCurrentThreadId with the thread id, and FindWindowA with 0: no window exists here. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <pthread.h>
+#include <stdlib.h>
+#include <unistd.h>
+#include <sys/syscall.h>
+
+typedef struct Unknown { void **vtbl; long refs; } Unknown;
+
+static int query_interface(Unknown *self, const void *iid, void **out) { *out = self; self->refs++; return 0; }
+static unsigned add_ref(Unknown *self) { return (unsigned)++self->refs; }
+static unsigned release(Unknown *self) { return (unsigned)(self->refs > 1 ? --self->refs : 1); }
+static void *unknown_vtbl[] = { (void *)query_interface, (void *)add_ref, (void *)release };
+
+int CoCreateInstance(const void *clsid, void *outer, unsigned ctx, const void *iid, void **out)
+{
+    Unknown *u = malloc(sizeof(Unknown));
+    u->vtbl = unknown_vtbl;
+    u->refs = 1;
+    *out = u;
+    return 0;
+}
+
+int CoInitializeEx(void *reserved, unsigned flags) { return 0; }
+void CoUninitialize(void) { }
+int GetCurrentThreadId(void) { return (int)syscall(SYS_gettid); }
+int FindWindowA(const char *cls, const char *name) { return 0; }
+int PostMessageA(void *hwnd, int msg, void *w, void *l) { return 0; }
+int PostMessage(void *hwnd, int msg, void *w, void *l) { return 0; }
+
+static void noop_ctor(void *self) { }
+
+__attribute__((constructor)) static void register_ctor(void)
+{
+    void (*add)(const char *, const void *) =
+        (void (*)(const char *, const void *))dlsym(RTLD_DEFAULT, "mono_add_internal_call");
+    if (add)
+        add("Microsoft.Office.Interop.Outlook.ComObject::.ctor", (const void *)noop_ctor);
+}
