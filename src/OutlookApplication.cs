@@ -589,9 +589,9 @@ namespace ActOutlookAddIn
             if (contact != null)
             {
                 // skip over any emails we already processed
-                if (prefs.InitialPrefSetupdate > mailItemData.SentOn)
+                if (prefs.InitialPrefSetupdate > mailItemData.ReceivedTime)
                 {
-                    Log.LogDebug($"{nameof(AddReceivedEmailToHistory)} * Received time{mailItemData.SentOn:u}< initialPrefSetupDate" + prefs.InitialPrefSetupdate);
+                    Log.LogDebug($"{nameof(AddReceivedEmailToHistory)} * Received time{mailItemData.ReceivedTime:u}< initialPrefSetupDate" + prefs.InitialPrefSetupdate);
                     return true;
                 }
 
