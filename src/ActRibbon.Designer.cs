@@ -373,6 +373,7 @@ namespace ActOutlookAddIn
                     = ScheduleActivity.Enabled
                     = btnAddressBook.Enabled
                     = ChangePreferences.Enabled
+                    = SynchronizeNow.Enabled
                     = value
                 ;
                 CheckIfPreferencesAreInitialized();

@@ -1,7 +1,9 @@
 // Stand-in for Outlook's object model (Microsoft.Office.Interop.Outlook), which cannot be had
 // here. It holds the members that the add-in calls and keeps its session in memory: stores,
 // folders, items and windows. Every object is a COM object under Mono (see ComObject), so that
-// Marshal.ReleaseComObject accepts it as it accepts Outlook's.
+// Marshal.ReleaseComObject accepts it as it accepts Outlook's. Mono reaches such objects through
+// a proxy, which only a virtual call passes; so that the add-in's calls (a?.B compiles to a
+// non-virtual call) reach them, their members are virtual.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -59,19 +61,19 @@ namespace Microsoft.Office.Interop.Outlook
             Inspectors = new Inspectors();
         }
 
-        public NameSpace Session { get; }
-        public Explorers Explorers { get; }
-        public Inspectors Inspectors { get; }
-        public event ApplicationEvents_11_NewMailExEventHandler NewMailEx;
-        public event ApplicationEvents_11_MAPILogonCompleteEventHandler MAPILogonComplete;
-        public event ApplicationEvents_11_QuitEventHandler Quit;
+        public virtual NameSpace Session { get; }
+        public virtual Explorers Explorers { get; }
+        public virtual Inspectors Inspectors { get; }
+        public virtual event ApplicationEvents_11_NewMailExEventHandler NewMailEx;
+        public virtual event ApplicationEvents_11_MAPILogonCompleteEventHandler MAPILogonComplete;
+        public virtual event ApplicationEvents_11_QuitEventHandler Quit;
 
-        public Explorer ActiveExplorer() => Explorers.Count > 0 ? Explorers[1] : null;
+        public virtual Explorer ActiveExplorer() => Explorers.Count > 0 ? Explorers[1] : null;
 
         /// <summary>Items displayed by the add-in (an appointment opened for the user).</summary>
-        public List<object> Displayed { get; } = new List<object>();
+        public virtual List<object> Displayed { get; } = new List<object>();
 
-        public object CreateItem(OlItemType itemType)
+        public virtual object CreateItem(OlItemType itemType)
         {
             switch (itemType)
             {
@@ -81,11 +83,11 @@ namespace Microsoft.Office.Interop.Outlook
             }
         }
 
-        public object GetObjectReference(object item, OlReferenceType referenceType) => new WeakReference(item);
+        public virtual object GetObjectReference(object item, OlReferenceType referenceType) => new WeakReference(item);
 
-        public void RaiseNewMailEx(string entryIds) => NewMailEx?.Invoke(entryIds);
-        public void RaiseMAPILogonComplete() => MAPILogonComplete?.Invoke();
-        public void RaiseQuit() => Quit?.Invoke();
+        public virtual void RaiseNewMailEx(string entryIds) => NewMailEx?.Invoke(entryIds);
+        public virtual void RaiseMAPILogonComplete() => MAPILogonComplete?.Invoke();
+        public virtual void RaiseQuit() => Quit?.Invoke();
     }
 
     public class NameSpace : ComObject
@@ -101,13 +103,13 @@ namespace Microsoft.Office.Interop.Outlook
             Accounts = new List<Account> { new Account(userAddress, store) };
         }
 
-        public Recipient CurrentUser { get; }
-        public List<Account> Accounts { get; }
-        public List<Store> Stores { get; }
+        public virtual Recipient CurrentUser { get; }
+        public virtual List<Account> Accounts { get; }
+        public virtual List<Store> Stores { get; }
 
-        public MAPIFolder GetDefaultFolder(OlDefaultFolders folderType) => Stores[0].GetDefaultFolder(folderType);
+        public virtual MAPIFolder GetDefaultFolder(OlDefaultFolders folderType) => Stores[0].GetDefaultFolder(folderType);
 
-        public object GetItemFromID(string entryIDItem, object entryIDStore = null)
+        public virtual object GetItemFromID(string entryIDItem, object entryIDStore = null)
         {
             var stores = Stores.Where(s => entryIDStore == null || s.StoreID == entryIDStore as string);
             object item = stores.SelectMany(s => s.AllFolders()).SelectMany(f => f.Items.Cast<object>())
@@ -117,7 +119,7 @@ namespace Microsoft.Office.Interop.Outlook
             return item;
         }
 
-        public Recipient CreateRecipient(string recipientName) => new Recipient(new AddressEntry(recipientName, recipientName));
+        public virtual Recipient CreateRecipient(string recipientName) => new Recipient(new AddressEntry(recipientName, recipientName));
     }
 
     public class Account : ComObject
@@ -128,8 +130,8 @@ namespace Microsoft.Office.Interop.Outlook
             DeliveryStore = store;
         }
 
-        public string SmtpAddress { get; }
-        public Store DeliveryStore { get; }
+        public virtual string SmtpAddress { get; }
+        public virtual Store DeliveryStore { get; }
     }
 
     public class Store : ComObject
@@ -151,10 +153,10 @@ namespace Microsoft.Office.Interop.Outlook
             _defaults[type] = Root.Folders.Add(name, itemType);
         }
 
-        public string StoreID { get; }
-        public Folder Root { get; }
+        public virtual string StoreID { get; }
+        public virtual Folder Root { get; }
 
-        public MAPIFolder GetDefaultFolder(OlDefaultFolders folderType) => _defaults[folderType];
+        public virtual MAPIFolder GetDefaultFolder(OlDefaultFolders folderType) => _defaults[folderType];
 
         internal IEnumerable<Folder> AllFolders()
         {
@@ -185,15 +187,15 @@ namespace Microsoft.Office.Interop.Outlook
 
         internal Application Application { get; }
         internal Store Store { get; }
-        public string Name { get; set; }
-        public string EntryID { get; }
-        public string StoreID => Store.StoreID;
-        public OlItemType DefaultItemType { get; }
-        public Folders Folders { get; }
-        public Items Items { get; }
-        public object Parent { get; }
+        public virtual string Name { get; set; }
+        public virtual string EntryID { get; }
+        public virtual string StoreID => Store.StoreID;
+        public virtual OlItemType DefaultItemType { get; }
+        public virtual Folders Folders { get; }
+        public virtual Items Items { get; }
+        public virtual object Parent { get; }
 
-        public void Delete() => ((Folder)Parent)?.Folders.Remove((Folder)this);
+        public virtual void Delete() => ((Folder)Parent)?.Folders.Remove((Folder)this);
     }
 
     public class Folder : MAPIFolder
@@ -202,14 +204,14 @@ namespace Microsoft.Office.Interop.Outlook
             : base(application, store, name, itemType, parent) { }
 
         /// <summary>Puts the item into this folder and raises the folder's ItemAdd.</summary>
-        public void Deliver(OutlookItem item)
+        public virtual void Deliver(OutlookItem item)
         {
             item.Parent = this;
             Items.Add(item);
         }
     }
 
-    public class Folders : ComObject, IEnumerable
+    public class Folders : ComObject, IEnumerable<Folder>
     {
         private readonly List<Folder> _folders = new List<Folder>();
         private readonly Application _application;
@@ -223,9 +225,9 @@ namespace Microsoft.Office.Interop.Outlook
             _parent = parent;
         }
 
-        public int Count => _folders.Count;
+        public virtual int Count => _folders.Count;
 
-        public Folder Add(string name, object type = null)
+        public virtual Folder Add(string name, object type = null)
         {
             var folder = new Folder(_application, _store, name, type is OlItemType t ? t : _parent.DefaultItemType, _parent);
             _folders.Add(folder);
@@ -234,18 +236,20 @@ namespace Microsoft.Office.Interop.Outlook
 
         internal void Remove(Folder folder) => _folders.Remove(folder);
 
-        public IEnumerator GetEnumerator() => _folders.ToList().GetEnumerator();
+        public virtual IEnumerator<Folder> GetEnumerator() => _folders.ToList().GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Items : ComObject, IEnumerable
     {
         private readonly List<object> _items = new List<object>();
 
-        public event ItemsEvents_ItemAddEventHandler ItemAdd;
+        public virtual event ItemsEvents_ItemAddEventHandler ItemAdd;
 
-        public int Count => _items.Count;
+        public virtual int Count => _items.Count;
 
-        public object this[int index] => _items[index - 1];
+        public virtual object this[int index] => _items[index - 1];
 
         internal void Add(object item)
         {
@@ -253,9 +257,9 @@ namespace Microsoft.Office.Interop.Outlook
             ItemAdd?.Invoke(item);
         }
 
-        public bool Remove(object item) => _items.Remove(item);
+        public virtual bool Remove(object item) => _items.Remove(item);
 
-        public IEnumerator GetEnumerator() => _items.ToList().GetEnumerator();
+        public virtual IEnumerator GetEnumerator() => _items.ToList().GetEnumerator();
     }
 
     /// <summary>What mail and appointments share.</summary>
@@ -267,12 +271,12 @@ namespace Microsoft.Office.Interop.Outlook
             Recipients = new Recipients();
         }
 
-        public Application Application { get; }
-        public string EntryID { get; } = "ITEM-" + Guid.NewGuid().ToString("N");
-        public object Parent { get; internal set; }
-        public string Subject { get; set; }
-        public string Body { get; set; }
-        public Recipients Recipients { get; }
+        public virtual Application Application { get; }
+        public virtual string EntryID { get; } = "ITEM-" + Guid.NewGuid().ToString("N");
+        public virtual object Parent { get; internal set; }
+        public virtual string Subject { get; set; }
+        public virtual string Body { get; set; }
+        public virtual Recipients Recipients { get; }
 
         protected string RecipientsOf(OlMailRecipientType type)
             => string.Join("; ", Recipients.Cast<Recipient>().Where(r => r.Type == (int)type).Select(r => r.Address));
@@ -298,23 +302,23 @@ namespace Microsoft.Office.Interop.Outlook
             Sender = sender;
         }
 
-        public AddressEntry Sender { get; set; }
-        public string SenderEmailAddress => Sender?.Address;
-        public string SenderName => Sender?.Name;
-        public string SenderEmailType => Sender?.AddressEntryUserType == OlAddressEntryUserType.olExchangeUserAddressEntry ? "EX" : "SMTP";
-        public string HTMLBody { get; set; } = string.Empty;
-        public DateTime SentOn { get; set; } = new DateTime(4501, 1, 1);
-        public DateTime ReceivedTime { get; set; } = new DateTime(4501, 1, 1);
-        public bool Sent { get; set; }
-        public int Size => (HTMLBody?.Length ?? 0) + (Body?.Length ?? 0) + (Subject?.Length ?? 0);
-        public PropertyAccessor PropertyAccessor { get; }
+        public virtual AddressEntry Sender { get; set; }
+        public virtual string SenderEmailAddress => Sender?.Address;
+        public virtual string SenderName => Sender?.Name;
+        public virtual string SenderEmailType => Sender?.AddressEntryUserType == OlAddressEntryUserType.olExchangeUserAddressEntry ? "EX" : "SMTP";
+        public virtual string HTMLBody { get; set; } = string.Empty;
+        public virtual DateTime SentOn { get; set; } = new DateTime(4501, 1, 1);
+        public virtual DateTime ReceivedTime { get; set; } = new DateTime(4501, 1, 1);
+        public virtual bool Sent { get; set; }
+        public virtual int Size => (HTMLBody?.Length ?? 0) + (Body?.Length ?? 0) + (Subject?.Length ?? 0);
+        public virtual PropertyAccessor PropertyAccessor { get; }
 
-        public string To { get => RecipientsOf(OlMailRecipientType.olTo); set => SetRecipients(OlMailRecipientType.olTo, value); }
-        public string CC { get => RecipientsOf(OlMailRecipientType.olCC); set => SetRecipients(OlMailRecipientType.olCC, value); }
-        public string BCC { get => RecipientsOf(OlMailRecipientType.olBCC); set => SetRecipients(OlMailRecipientType.olBCC, value); }
+        public virtual string To { get => RecipientsOf(OlMailRecipientType.olTo); set => SetRecipients(OlMailRecipientType.olTo, value); }
+        public virtual string CC { get => RecipientsOf(OlMailRecipientType.olCC); set => SetRecipients(OlMailRecipientType.olCC, value); }
+        public virtual string BCC { get => RecipientsOf(OlMailRecipientType.olBCC); set => SetRecipients(OlMailRecipientType.olBCC, value); }
 
         /// <summary>Writes the item, headers then body, to the named file.</summary>
-        public void SaveAs(string path, object type = null)
+        public virtual void SaveAs(string path, object type = null)
         {
             File.WriteAllText(path,
                 $"From: {SenderName} <{SenderEmailAddress}>\r\nTo: {To}\r\nCc: {CC}\r\nSubject: {Subject}\r\n" +
@@ -331,19 +335,19 @@ namespace Microsoft.Office.Interop.Outlook
             Organizer = organizer;
         }
 
-        public AddressEntry Organizer { get; set; }
-        public bool ResponseRequested { get; set; }
-        public OlResponseStatus ResponseStatus { get; set; }
-        public string GlobalAppointmentID { get; set; } = Guid.NewGuid().ToString("N").ToUpperInvariant();
-        public DateTime Start { get; set; }
-        public DateTime End { get; set; }
-        public bool AllDayEvent { get; set; }
-        public string Location { get; set; }
-        public string RequiredAttendees { get => RecipientsOf(OlMailRecipientType.olTo); set => SetRecipients(OlMailRecipientType.olTo, value); }
+        public virtual AddressEntry Organizer { get; set; }
+        public virtual bool ResponseRequested { get; set; }
+        public virtual OlResponseStatus ResponseStatus { get; set; }
+        public virtual string GlobalAppointmentID { get; set; } = Guid.NewGuid().ToString("N").ToUpperInvariant();
+        public virtual DateTime Start { get; set; }
+        public virtual DateTime End { get; set; }
+        public virtual bool AllDayEvent { get; set; }
+        public virtual string Location { get; set; }
+        public virtual string RequiredAttendees { get => RecipientsOf(OlMailRecipientType.olTo); set => SetRecipients(OlMailRecipientType.olTo, value); }
 
-        public AddressEntry GetOrganizer() => Organizer;
+        public virtual AddressEntry GetOrganizer() => Organizer;
 
-        public void Display(object modal = null) => Application.Displayed.Add(this);
+        public virtual void Display(object modal = null) => Application.Displayed.Add(this);
     }
 
     public class Recipient : ComObject
@@ -353,32 +357,32 @@ namespace Microsoft.Office.Interop.Outlook
             AddressEntry = addressEntry;
         }
 
-        public AddressEntry AddressEntry { get; }
-        public int Type { get; set; } = (int)OlMailRecipientType.olTo;
-        public string Address => AddressEntry.Address;
-        public string Name => AddressEntry.Name;
+        public virtual AddressEntry AddressEntry { get; }
+        public virtual int Type { get; set; } = (int)OlMailRecipientType.olTo;
+        public virtual string Address => AddressEntry.Address;
+        public virtual string Name => AddressEntry.Name;
     }
 
     public class Recipients : ComObject, IEnumerable
     {
         private readonly List<Recipient> _recipients = new List<Recipient>();
 
-        public int Count => _recipients.Count;
+        public virtual int Count => _recipients.Count;
 
-        public Recipient this[int index] => _recipients[index - 1];
+        public virtual Recipient this[int index] => _recipients[index - 1];
 
-        public Recipient Add(string name)
+        public virtual Recipient Add(string name)
         {
             var recipient = new Recipient(new AddressEntry(name, name));
             _recipients.Add(recipient);
             return recipient;
         }
 
-        public void Add(Recipient recipient) => _recipients.Add(recipient);
+        public virtual void Add(Recipient recipient) => _recipients.Add(recipient);
 
         internal void RemoveAll(OlMailRecipientType type) => _recipients.RemoveAll(r => r.Type == (int)type);
 
-        public IEnumerator GetEnumerator() => _recipients.ToList().GetEnumerator();
+        public virtual IEnumerator GetEnumerator() => _recipients.ToList().GetEnumerator();
     }
 
     public class AddressEntry : ComObject
@@ -392,19 +396,19 @@ namespace Microsoft.Office.Interop.Outlook
             PropertyAccessor = new PropertyAccessor();
         }
 
-        public string Name { get; }
+        public virtual string Name { get; }
         /// <summary>For an Exchange user, its X500 address; PrimarySmtpAddress holds the mail address.</summary>
-        public string Address { get; }
-        public string PrimarySmtpAddress { get; set; }
-        public OlAddressEntryUserType AddressEntryUserType { get; }
-        public AddressEntries Members { get; }
-        public PropertyAccessor PropertyAccessor { get; }
+        public virtual string Address { get; }
+        public virtual string PrimarySmtpAddress { get; set; }
+        public virtual OlAddressEntryUserType AddressEntryUserType { get; }
+        public virtual AddressEntries Members { get; }
+        public virtual PropertyAccessor PropertyAccessor { get; }
 
-        public ExchangeUser GetExchangeUser()
+        public virtual ExchangeUser GetExchangeUser()
             => AddressEntryUserType == OlAddressEntryUserType.olExchangeUserAddressEntry || AddressEntryUserType == OlAddressEntryUserType.olExchangeRemoteUserAddressEntry
                 ? new ExchangeUser(Name, PrimarySmtpAddress) : null;
 
-        public ExchangeDistributionList GetExchangeDistributionList()
+        public virtual ExchangeDistributionList GetExchangeDistributionList()
             => AddressEntryUserType == OlAddressEntryUserType.olExchangeDistributionListAddressEntry ? new ExchangeDistributionList(Members) : null;
     }
 
@@ -412,11 +416,11 @@ namespace Microsoft.Office.Interop.Outlook
     {
         private readonly List<AddressEntry> _entries = new List<AddressEntry>();
 
-        public int Count => _entries.Count;
+        public virtual int Count => _entries.Count;
 
-        public void Add(AddressEntry entry) => _entries.Add(entry);
+        public virtual void Add(AddressEntry entry) => _entries.Add(entry);
 
-        public IEnumerator GetEnumerator() => _entries.ToList().GetEnumerator();
+        public virtual IEnumerator GetEnumerator() => _entries.ToList().GetEnumerator();
     }
 
     public class ExchangeUser : ComObject
@@ -427,8 +431,8 @@ namespace Microsoft.Office.Interop.Outlook
             PrimarySmtpAddress = primarySmtpAddress;
         }
 
-        public string Name { get; }
-        public string PrimarySmtpAddress { get; }
+        public virtual string Name { get; }
+        public virtual string PrimarySmtpAddress { get; }
     }
 
     public class ExchangeDistributionList : ComObject
@@ -438,21 +442,21 @@ namespace Microsoft.Office.Interop.Outlook
             Members = members;
         }
 
-        public AddressEntries Members { get; }
+        public virtual AddressEntries Members { get; }
     }
 
     public class PropertyAccessor : ComObject
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
 
-        public dynamic GetProperty(string schemaName)
+        public virtual dynamic GetProperty(string schemaName)
         {
             if (!_properties.TryGetValue(schemaName, out var value))
                 throw new COMException($"The property \"{schemaName}\" is unknown or cannot be found.");
             return value;
         }
 
-        public void SetProperty(string schemaName, object value) => _properties[schemaName] = value;
+        public virtual void SetProperty(string schemaName, object value) => _properties[schemaName] = value;
     }
 
     public class Selection : ComObject, IEnumerable
@@ -464,11 +468,11 @@ namespace Microsoft.Office.Interop.Outlook
             _items = items.ToList();
         }
 
-        public int Count => _items.Count;
+        public virtual int Count => _items.Count;
 
-        public object this[int index] => _items[index - 1];
+        public virtual object this[int index] => _items[index - 1];
 
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public virtual IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
     public class Explorer : ComObject
@@ -479,45 +483,45 @@ namespace Microsoft.Office.Interop.Outlook
             Selection = new Selection(new object[0]);
         }
 
-        public MAPIFolder CurrentFolder { get; private set; }
-        public Selection Selection { get; private set; }
-        public object ActiveInlineResponse { get; set; }
-        public event ExplorerEvents_10_CloseEventHandler Close;
-        public event ExplorerEvents_10_FolderSwitchEventHandler FolderSwitch;
-        public event ExplorerEvents_10_SelectionChangeEventHandler SelectionChange;
+        public virtual MAPIFolder CurrentFolder { get; private set; }
+        public virtual Selection Selection { get; private set; }
+        public virtual object ActiveInlineResponse { get; set; }
+        public virtual event ExplorerEvents_10_CloseEventHandler Close;
+        public virtual event ExplorerEvents_10_FolderSwitchEventHandler FolderSwitch;
+        public virtual event ExplorerEvents_10_SelectionChangeEventHandler SelectionChange;
 
-        public void SwitchFolder(MAPIFolder folder)
+        public virtual void SwitchFolder(MAPIFolder folder)
         {
             CurrentFolder = folder;
             FolderSwitch?.Invoke();
         }
 
-        public void Select(IEnumerable<object> items)
+        public virtual void Select(IEnumerable<object> items)
         {
             Selection = new Selection(items);
             SelectionChange?.Invoke();
         }
 
-        public void RaiseClose() => Close?.Invoke();
+        public virtual void RaiseClose() => Close?.Invoke();
     }
 
     public class Explorers : ComObject, IEnumerable
     {
         private readonly List<Explorer> _explorers = new List<Explorer>();
 
-        public event ExplorersEvents_NewExplorerEventHandler NewExplorer;
+        public virtual event ExplorersEvents_NewExplorerEventHandler NewExplorer;
 
-        public int Count => _explorers.Count;
+        public virtual int Count => _explorers.Count;
 
-        public Explorer this[int index] => _explorers[index - 1];
+        public virtual Explorer this[int index] => _explorers[index - 1];
 
-        public void Add(Explorer explorer)
+        public virtual void Add(Explorer explorer)
         {
             _explorers.Add(explorer);
             NewExplorer?.Invoke(explorer);
         }
 
-        public IEnumerator GetEnumerator() => _explorers.ToList().GetEnumerator();
+        public virtual IEnumerator GetEnumerator() => _explorers.ToList().GetEnumerator();
     }
 
     public class Inspector : ComObject
@@ -527,27 +531,27 @@ namespace Microsoft.Office.Interop.Outlook
             CurrentItem = currentItem;
         }
 
-        public object CurrentItem { get; }
-        public event InspectorEvents_10_CloseEventHandler Close;
+        public virtual object CurrentItem { get; }
+        public virtual event InspectorEvents_10_CloseEventHandler Close;
 
-        public void RaiseClose() => Close?.Invoke();
+        public virtual void RaiseClose() => Close?.Invoke();
     }
 
     public class Inspectors : ComObject, IEnumerable
     {
         private readonly List<Inspector> _inspectors = new List<Inspector>();
 
-        public event InspectorsEvents_NewInspectorEventHandler NewInspector;
+        public virtual event InspectorsEvents_NewInspectorEventHandler NewInspector;
 
-        public int Count => _inspectors.Count;
+        public virtual int Count => _inspectors.Count;
 
-        public void Add(Inspector inspector)
+        public virtual void Add(Inspector inspector)
         {
             _inspectors.Add(inspector);
             NewInspector?.Invoke(inspector);
         }
 
-        public IEnumerator GetEnumerator() => _inspectors.ToList().GetEnumerator();
+        public virtual IEnumerator GetEnumerator() => _inspectors.ToList().GetEnumerator();
     }
 
     /// <summary>Named by the add-in's inspector wrapper; Outlook's contact item.</summary>

@@ -3,7 +3,7 @@
 // beside it), issues a bearer token for its user's name and password, answers 401 to wrong
 // credentials or token, and prints one line for each request.
 //   WebApiServer.exe serve --port N [--data FILE]
-//   WebApiServer.exe register --port N [--index 1] [--default true]
+//   WebApiServer.exe register --port N [--index 1] [--default true] [--database NAME]
 // "register" writes the database entry that the add-in reads from the registry.
 using System;
 using System.Collections.Generic;
@@ -39,12 +39,12 @@ namespace WebApiServer
                     Act.WebAPI.ActDatabaseConfiguration.Register(RegistryBase,
                         int.Parse(options.TryGetValue("index", out var index) ? index : "1"),
                         (string)data["user"]["userName"], (string)data["user"]["password"], "localhost",
-                        (string)data["database"], "http://127.0.0.1:" + port,
+                        options.TryGetValue("database", out var name) ? name : (string)data["database"], "http://127.0.0.1:" + port,
                         !options.TryGetValue("default", out var isDefault) || isDefault == "true");
-                    Console.WriteLine($"registered database {data["database"]} at http://127.0.0.1:{port}");
+                    Console.WriteLine($"registered database {name ?? (string)data["database"]} at http://127.0.0.1:{port}");
                     return 0;
                 default:
-                    Console.Error.WriteLine("usage: WebApiServer.exe serve|register --port N [--data FILE] [--index N] [--default true|false]");
+                    Console.Error.WriteLine("usage: WebApiServer.exe serve|register --port N [--data FILE] [--index N] [--default true|false] [--database NAME]");
                     return 2;
             }
         }

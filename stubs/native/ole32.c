@@ -6,12 +6,23 @@
 #include <dlfcn.h>
 #include <pthread.h>
 #include <stdlib.h>
+#include <string.h>
 #include <unistd.h>
 #include <sys/syscall.h>
 
 typedef struct Unknown { void **vtbl; long refs; } Unknown;
 
-static int query_interface(Unknown *self, const void *iid, void **out) { *out = self; self->refs++; return 0; }
+/* IID_IUnknown is {00000000-0000-0000-C000-000000000046}; any other interface is refused, so
+ * that a cast to an interface the object does not implement fails as it does in Outlook. */
+static const unsigned char iid_unknown[16] = { 0,0,0,0, 0,0, 0,0, 0xC0,0,0,0,0,0,0,0x46 };
+
+static int query_interface(Unknown *self, const void *iid, void **out)
+{
+    if (memcmp(iid, iid_unknown, 16) != 0) { *out = 0; return (int)0x80004002; }
+    *out = self;
+    self->refs++;
+    return 0;
+}
 static unsigned add_ref(Unknown *self) { return (unsigned)++self->refs; }
 static unsigned release(Unknown *self) { return (unsigned)(self->refs > 1 ? --self->refs : 1); }
 static void *unknown_vtbl[] = { (void *)query_interface, (void *)add_ref, (void *)release };
