@@ -74,9 +74,9 @@ namespace ActOutlookAddIn.Tests
         }
 
         /// <summary>Registers this server's database in the registry kept under home.</summary>
-        public void Register(string home, int index = 1, bool isDefault = true, string database = null)
+        public void Register(string home, int index = 1, bool isDefault = true, string database = null, int? port = null)
         {
-            var process = Mono("WebApiServer.exe", $"register --port {Port} --data \"{DataFile}\" --index {index} --default {isDefault.ToString().ToLower()}" +
+            var process = Mono("WebApiServer.exe", $"register --port {port ?? Port} --data \"{DataFile}\" --index {index} --default {isDefault.ToString().ToLower()}" +
                 (database == null ? "" : $" --database {database}"), new Dictionary<string, string> { ["HOME"] = home });
             process.WaitForExit();
         }
@@ -136,6 +136,17 @@ namespace ActOutlookAddIn.Tests
             if (!process.WaitForExit(120000)) process.Kill();
             process.WaitForExit();
             lock (output) { File.WriteAllText(Path.Combine(home, "host.log"), output.ToString()); return output.ToString(); }
+        }
+
+        /// <summary>Server data whose user has already set up the add-in.</summary>
+        public static void SetUp(JObject data) => Preference(data, "U1_EMAIL/ACTEMAIL/INITIALOUTLOOKSETUPDATE", DateTime.Now.AddDays(-1).ToString("s"));
+
+        public static void Preference(JObject data, string name, string value)
+        {
+            var preferences = (JArray)data["preferences"];
+            var existing = preferences.FirstOrDefault(p => (string)p["name"] == name);
+            if (existing != null) existing["value"] = value;
+            else preferences.Add(new JObject { ["id"] = "p" + preferences.Count + 100, ["name"] = name, ["value"] = value });
         }
 
         /// <summary>A new home with the server's database registered in it.</summary>
