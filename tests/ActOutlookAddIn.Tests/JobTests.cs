@@ -196,24 +196,54 @@ namespace ActOutlookAddIn.Tests
             }
         }
 
+        /// <summary>A copy of the host whose app settings turn the add-in's debug log on.</summary>
+        private static string DebugLogHost(string home)
+        {
+            string hostDir = Path.Combine(home, "host");
+            Directory.CreateDirectory(hostDir);
+            foreach (string file in Directory.GetFiles(CrmServer.BinDir))
+                File.Copy(file, Path.Combine(hostDir, Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(hostDir, "OutlookHost.exe.config"),
+                "<configuration><appSettings><add key=\"DebugLog\" value=\"true\" /></appSettings></configuration>");
+            return hostDir;
+        }
+
+        private static string[] DebugLog(string home)
+            => File.ReadAllLines(Directory.GetFiles(Path.Combine(home, ".local", "share", "ActOutlookAddIn"), "*.log").Single());
+
         [Fact]
         public void Debug_log_writes_each_step_when_the_app_setting_is_on()
         {
             using (var server = new CrmServer(Outlook.SetUp))
             {
                 string home = Outlook.Home(server);
-                string hostDir = Path.Combine(home, "host");
-                Directory.CreateDirectory(hostDir);
-                foreach (string file in Directory.GetFiles(CrmServer.BinDir))
-                    File.Copy(file, Path.Combine(hostDir, Path.GetFileName(file)));
-                File.WriteAllText(Path.Combine(hostDir, "OutlookHost.exe.config"),
-                    "<configuration><appSettings><add key=\"DebugLog\" value=\"true\" /></appSettings></configuration>");
 
-                Outlook.Run(home, Outlook.Ready, hostDir: hostDir);
+                Outlook.Run(home, Outlook.Ready, hostDir: DebugLogHost(home));
 
-                string log = File.ReadAllText(Directory.GetFiles(Path.Combine(home, ".local", "share", "ActOutlookAddIn"), "*.log").Single());
-                Assert.Contains(">>ActDatabase_RefreshTokenAsync()", log);
-                Assert.Contains("<<OutlookApplication_Quit", log);
+                string[] log = DebugLog(home);
+                Assert.Contains(log, l => l.Contains(">>ActDatabase_RefreshTokenAsync()"));
+                Assert.Contains(log, l => l.Contains("<<OutlookApplication_Quit"));
+            }
+        }
+
+        [Fact]
+        public void An_accepted_meeting_from_someone_else_goes_on_to_the_activity_that_i_did_not_organize()
+        {
+            using (var server = new CrmServer(Outlook.SetUp))
+            {
+                string home = Outlook.Home(server);
+                const string when = "start=\"2027-01-05 10:00\" end=\"2027-01-05 11:00\"";
+
+                Outlook.Run(home, Outlook.Ready +
+                    $"meeting from=pat@home.example to=ann@alpha.example subject=Mine {when} accepted\n" +
+                    $"meeting from=ann@alpha.example to=pat@home.example subject=Open {when}\n" +
+                    $"meeting from=ann@alpha.example to=pat@home.example subject=Review {when} accepted", hostDir: DebugLogHost(home));
+
+                // The activity window is WPF, which stops the accepted meeting under Mono.
+                string[] log = DebugLog(home);
+                Assert.Equal(3, log.Count(l => l.Contains(">>OutlookApplication_AddInsertedAppointmentToActivity()")));
+                Assert.Single(log, l => l.Contains("<<OutlookApplication_AddInsertedAppointmentToActivity"));
+                Assert.Single(log, l => l.Contains("OutlookItems_ItemAdd @ failed") && l.Contains("PresentationFramework"));
             }
         }
 
