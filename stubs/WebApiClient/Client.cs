@@ -1,5 +1,5 @@
-// Stand-in for the CRM web API client library (Act.WebAPI, Act.WebAPI.Repository,
-// Act.WebAPI.Exceptions), which cannot be had here. It sends HTTP requests with the bearer token,
+// Stand-in for the CRM web API client library (its API client, repository clients, query
+// options and exceptions), which cannot be had here. It sends HTTP requests with the bearer token,
 // the database name and the server name to the web API address that the database's registry
 // entry names, and reads JSON answers. Only the members that the add-in calls are here.
 using System;

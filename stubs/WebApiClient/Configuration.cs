@@ -1,7 +1,7 @@
 // Stand-in for the CRM web API client library's database configuration and its password
-// handling (Act.WebAPI.ActDatabaseConfiguration, Act.Security.Cryptography), which cannot be had
-// here. A database is a numbered key under HKCU\Software\<base>, holding user, password, host,
-// database and WebAPIURL; the base key's DefaultDatabase value names the default one.
+// handling, which cannot be had here. A database is a numbered key under HKCU\Software\<base>,
+// holding user, password, host, database and WebAPIURL; the base key's DefaultDatabase value
+// names the default one.
 // The password is kept in this stand-in's own reversible encoding (Base64 of its UTF-8 bytes),
 // not the product's: Security.Encrypt writes it and Security.Decrypt reverses it.
 using System;

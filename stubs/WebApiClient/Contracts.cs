@@ -1,5 +1,5 @@
-// Stand-in for the CRM web API client library's contracts (Act.WebAPI.Contracts and the metadata
-// Field of Act.WebAPI.Repository), which cannot be had here: the members that the add-in uses.
+// Stand-in for the CRM web API client library's contracts and its metadata Field, which cannot
+// be had here: the members that the add-in uses.
 // They travel as JSON between the client stand-in and the server stand-in.
 using System;
 using System.Collections.Generic;
