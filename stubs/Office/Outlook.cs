@@ -92,11 +92,8 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class NameSpace : ComObject
     {
-        private readonly Application _application;
-
         internal NameSpace(Application application, string userName, string userAddress)
         {
-            _application = application;
             CurrentUser = new Recipient(new AddressEntry(userName, userAddress));
             var store = new Store(application, userName);
             Stores = new List<Store> { store };
@@ -142,13 +139,13 @@ namespace Microsoft.Office.Interop.Outlook
         {
             StoreID = "STORE-" + Guid.NewGuid().ToString("N");
             Root = new Folder(application, this, name, OlItemType.olMailItem, null);
-            Add(application, OlDefaultFolders.olFolderInbox, "Inbox", OlItemType.olMailItem);
-            Add(application, OlDefaultFolders.olFolderSentMail, "Sent Items", OlItemType.olMailItem);
-            Add(application, OlDefaultFolders.olFolderCalendar, "Calendar", OlItemType.olAppointmentItem);
-            Add(application, OlDefaultFolders.olFolderContacts, "Contacts", OlItemType.olContactItem);
+            Add(OlDefaultFolders.olFolderInbox, "Inbox", OlItemType.olMailItem);
+            Add(OlDefaultFolders.olFolderSentMail, "Sent Items", OlItemType.olMailItem);
+            Add(OlDefaultFolders.olFolderCalendar, "Calendar", OlItemType.olAppointmentItem);
+            Add(OlDefaultFolders.olFolderContacts, "Contacts", OlItemType.olContactItem);
         }
 
-        private void Add(Application application, OlDefaultFolders type, string name, OlItemType itemType)
+        private void Add(OlDefaultFolders type, string name, OlItemType itemType)
         {
             _defaults[type] = Root.Folders.Add(name, itemType);
         }
