@@ -29,14 +29,10 @@ namespace ActOutlookAddIn.WPF
             this.Invoke?.Invoke(parameter);
         }
 
-        /// <summary>
-        /// Call this when the predicate's inputs change, so bound controls query CanExecute again.
-        /// </summary>
-        public void RaiseChanged()
+        public event EventHandler CanExecuteChanged
         {
-            this.CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
         }
-
-        public event EventHandler CanExecuteChanged;
     }
 }

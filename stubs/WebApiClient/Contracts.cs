@@ -94,6 +94,7 @@ namespace Act.WebAPI.Contracts
     {
         public string Id { get; set; }
         public string Name { get; set; }
+        public override string ToString() => Name;
     }
 
     public class PriorityType
@@ -101,6 +102,7 @@ namespace Act.WebAPI.Contracts
         public int? Id { get; set; }
         public string Name { get; set; }
         public bool? IsActive { get; set; }
+        public override string ToString() => Name;
     }
 
     public class Company

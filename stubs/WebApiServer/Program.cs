@@ -171,7 +171,7 @@ namespace WebApiServer
                 case "GET historytypes": return (200, List("historyTypes"));
                 case "GET activities":
                     string externalId = query["externalId"];
-                    return (200, new JArray(List("activities").Where(a => externalId == null || (string)a["externalId"] == externalId)));
+                    return (200, new JArray(List("activities").Where(a => externalId == null || Filter.Field(a, "externalId") == externalId)));
                 case "POST activities": return (201, Add("activities", body, "a"));
                 case "PUT activities/{id}": return Replace(List("activities"), id, body);
                 case "DELETE activities/{id}": return Delete(List("activities"), id);

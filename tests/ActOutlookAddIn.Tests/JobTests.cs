@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -11,6 +12,8 @@ namespace ActOutlookAddIn.Tests
     /// <summary>The jobs of JOBS.md, with the add-in started in the Outlook host stand-in.</summary>
     public class JobTests
     {
+        private static string Constant(Type type, string name) => (string)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
         private static bool IsSetupDate(JToken preference) => (string)(preference["name"] ?? preference["Name"]) == "U1_EMAIL/ACTEMAIL/INITIALOUTLOOKSETUPDATE";
 
         [Fact]
@@ -18,12 +21,13 @@ namespace ActOutlookAddIn.Tests
         {
             using (var server = new CrmServer())
             {
-                string output = Outlook.Run(Outlook.Home(server), "folder contacts \"Act! Address Book\"\n" + Outlook.Ready + "ribbon\nlist contacts\nwait 1500");
+                string addressBook = Constant(typeof(OldAddressBookCleanupModule), "ActAddressBook");
+                string output = Outlook.Run(Outlook.Home(server), $"folder contacts \"{addressBook}\"\n" + Outlook.Ready + "ribbon\nlist contacts\nwait 1500");
 
                 Assert.Contains("* Sales", output);
                 Assert.Contains("QuickAttachToContacts: Quick Attach to Contacts [enabled]", output);
                 Assert.Contains("[message box] CRM for Outlook: Please set up your preferences", output);
-                Assert.DoesNotContain("folder Act! Address Book", output);
+                Assert.DoesNotContain("folder " + addressBook, output);
                 Assert.Single(server.WaitFor("/api/preferences", p => p.Any(IsSetupDate)).Where(IsSetupDate));
             }
         }
@@ -180,7 +184,7 @@ namespace ActOutlookAddIn.Tests
             {
                 string home = Outlook.Home(server);
                 string install = Path.Combine(home, "install");
-                string tool = Path.Combine(install, "Integration Services Patch for Act!", "ISPA.EXE");
+                string tool = Path.Combine(install, Constant(typeof(AddinISPAHelper), "SYNC_PROCESS_PATH").Replace('\\', '/'));
                 Directory.CreateDirectory(Path.GetDirectoryName(tool));
                 File.WriteAllText(tool, $"#!/bin/sh\necho \"$@\" > {home}/sync.txt\n");
                 System.Diagnostics.Process.Start("chmod", $"+x \"{tool}\"").WaitForExit();
