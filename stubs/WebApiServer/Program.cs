@@ -158,7 +158,7 @@ namespace WebApiServer
                 case "GET companies/{id}/contacts":
                     var company = ById(List("companies"), id);
                     if (company == null) return (404, null);
-                    return (200, new JArray(List("contacts").Where(c => string.Equals((string)c["company"], (string)company["name"], StringComparison.OrdinalIgnoreCase))));
+                    return (200, new JArray(List("contacts").Where(c => string.Equals(Filter.Field(c, "company"), (string)company["name"], StringComparison.OrdinalIgnoreCase))));
                 case "GET preferences": return (200, List("preferences"));
                 case "POST preferences": return (200, Add("preferences", body, "p"));
                 case "PUT preferences/{id}": return Replace(List("preferences"), id, body);
@@ -208,7 +208,7 @@ namespace WebApiServer
             var item = (JObject)ById(list, id);
             if (item == null) return (404, null);
             foreach (var property in changes.Properties().Where(p => p.Value.Type != JTokenType.Null && p.Name != "id"))
-                item[property.Name] = property.Value;
+                item[item.Property(property.Name, StringComparison.OrdinalIgnoreCase)?.Name ?? property.Name] = property.Value;
             return (200, item);
         }
 
