@@ -483,7 +483,7 @@ namespace ActOutlookAddIn
                         var mailActions = new CreateActionList();
 
                         var recipients = new RecipientInfoList(mailItemData, preferences.ContactsToBeAttachedType, preferences.ExcludeMyRecordForContacts);
-                        if (recipients.Count == 0) return;
+                        if (recipients.Count == 0) continue;
 
                         //Match Recipients up with contact to be attached
                         var contacts = new ContactMatchLists(recipients, preferences.CreateMissingContacts);
@@ -499,7 +499,8 @@ namespace ActOutlookAddIn
                         allActions.AddRange(mailActions);
                     }
                 }
-                Services.ServiceContainer.Notifications.ShowNotification("Attach to Contacts", allActions.GetNotificationMessage(_log));
+                if (allActions.Count > 0)
+                    Services.ServiceContainer.Notifications.ShowNotification("Attach to Contacts", allActions.GetNotificationMessage(_log));
                 _log.LogDebug($"<<{nameof(QuickAttachToContacts_Click)}");
             }
             catch (Exception ex)

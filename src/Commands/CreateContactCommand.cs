@@ -25,9 +25,9 @@ namespace ActOutlookAddIn.Commands
 
         public void Execute(object parameter)
         {
-            // More than one selected item is ignored; Selection is 1-based, so item 1 below is the
-            // only one.
-            if (OutlookApplication.ExplorerWindows[0].Selection.Count > 1)
+            // Anything but one selected item is ignored; Selection is 1-based, so item 1 below is
+            // the only one.
+            if (OutlookApplication.ExplorerWindows[0].Selection.Count != 1)
                 return;
             
             var log = ServiceContainer.Current.Get<ILogSupport>();
@@ -49,7 +49,7 @@ namespace ActOutlookAddIn.Commands
                 };
 
                 // The dialog and the AddContact call run as fire-and-forget, so Execute returns at
-                // once and the catch below never sees their exceptions.
+                // once; their exceptions are logged when the task fails.
                 _ = Task.Run(async () =>
                   {
                       bool? dialogResult = false;
@@ -81,7 +81,7 @@ namespace ActOutlookAddIn.Commands
                                 ServiceContainer.Notifications.ShowNotification("Create Contact", message);
                             }));
                       }
-                  });
+                  }).ContinueWith(t => log.LogError(t.Exception, "Execute"), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
 
                 log.LogDebug("<<CreateContact_Click");
             }

@@ -39,9 +39,8 @@ namespace ActOutlookAddIn.Commands
             bool? osrOK = abd.ShowDialog();
 
             // Released only after the modal dialog is closed, since the view model holds the mail
-            // while it is shown.
-            if (mailItem != null)
-                Marshal.ReleaseComObject(mailItem);
+            // while it is shown; the view model releases it unless OK already did.
+            abvm.Dispose();
         }
     }
 }

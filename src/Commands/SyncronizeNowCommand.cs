@@ -30,18 +30,19 @@ namespace ActOutlookAddIn.Commands
                     activeRibbon.SynchronizeNowEnabled = false;
 
                 AddinISPAHelper ispahelper = new AddinISPAHelper(AddinISPAHelper.ServiceProviderType.Windows);
-                // When StartSync throws, the button stays disabled, because the re-enable line
-                // below is skipped.
                 ispahelper.StartSync(AddinISPAHelper.SyncRequestType.Outlook);
-
-                if (activeRibbon != null)
-                    activeRibbon.SynchronizeNowEnabled = true;
 
                 LogHelper.LogEnd();
             }
             catch (Exception e)
             {
                 log.LogError(e, "Execute");
+            }
+            finally
+            {
+                // The button comes back on whether or not the sync could be started.
+                if (activeRibbon != null)
+                    activeRibbon.SynchronizeNowEnabled = true;
             }
         }
     }

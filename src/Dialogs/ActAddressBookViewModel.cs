@@ -256,10 +256,10 @@ namespace ActOutlookAddIn.Dialogs
                 if (value == _currentPage) return;
                 if (value == 0)
                 {
-                    value = 1;
+                    _currentPage = 1;
                 }
                 else if (value < PageCount) _currentPage = value;
-                else _currentPage = PageCount;
+                else _currentPage = Math.Max(PageCount, 1);
                 OnPropertyChanged();
             }
         }
@@ -353,6 +353,7 @@ namespace ActOutlookAddIn.Dialogs
                                             StringComparison.OrdinalIgnoreCase) == 0)
                                     {
                                         found = true;
+                                        Marshal.ReleaseComObject(recp);
                                         break;
                                     }
 
@@ -366,14 +367,14 @@ namespace ActOutlookAddIn.Dialogs
                             }
                         }
 
-                        Marshal.ReleaseComObject(item);
-
                     }
                 }
             }
 
-            // The dialog stops using the COM item here, whatever its type.
+            // The dialog stops using the COM item here, whatever its type, and Dispose has nothing
+            // left to release.
             if (_item != null) Marshal.ReleaseComObject(_item);
+            _item = null;
             CloseRequestCallback?.Invoke();
         }
 

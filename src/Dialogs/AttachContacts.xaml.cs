@@ -371,10 +371,12 @@ namespace ActOutlookAddIn.Dialogs
       if (lstChooseFrom.SelectedItems.Count == 0)
         return;
 
-      // The contacts are copied to the selected list and stay in the choose-from list.
+      // The contacts are copied to the selected list and stay in the choose-from list; one
+      // already selected is not added again.
       foreach (var item in lstChooseFrom.SelectedItems)
       {
-        SelectedContacts.Add((Contact)item);
+        if (!SelectedContacts.Any(c => c.Id == ((Contact)item).Id))
+          SelectedContacts.Add((Contact)item);
       }
     }
 

@@ -211,7 +211,9 @@ namespace ActOutlookAddIn.Dialogs
                 if (types.Count > 0)
                 {
                     ActivityTypes.AddRange(types);
-                    SelectedType = types[1];
+                    // The second type is the meeting type, as for accepted meetings; a lone type is
+                    // taken as it is.
+                    SelectedType = types[types.Count > 1 ? 1 : 0];
                 }
                 success = activities.BuildPriorityTypeCache().Result;
                 PriorityTypes = new List<PriorityType>();
@@ -561,7 +563,7 @@ namespace ActOutlookAddIn.Dialogs
             if (string.IsNullOrEmpty(timeString)) return -1;
             TimeSpan time = Parsed(timeString);
             DateTime dt = new DateTime(2000, 1, 1).Add(time);
-            formatted = dt.ToString(dtFormat.ShortTimePattern);
+            formatted = dt.ToString(dtFormat.ShortTimePattern, dtFormat);
             TimeItem item = StartTimes.FirstOrDefault(t => t.DisplayName == formatted);
             if (item != null)
             {

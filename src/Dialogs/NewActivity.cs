@@ -138,8 +138,9 @@ namespace ActOutlookAddIn.Dialogs
                 // page on the same server and folder.
                 this.WebBrowser.Navigate(url, string.Empty, postData, headers);//silent login
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				Services.ServiceContainer.Logger.LogError(ex, "LogOn");
 			}
 		} 
         /// <summary>
@@ -177,9 +178,9 @@ namespace ActOutlookAddIn.Dialogs
 		}
 		private void NewActivity_FormClosed(object sender, FormClosedEventArgs e)
 		{
-			if (this.Parent != null)
+			if (this._parent is Control parent)
 			{
-				this.Parent.Focus();
+				parent.Focus();
 			}
 		}
 

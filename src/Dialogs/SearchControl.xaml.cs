@@ -70,7 +70,7 @@ namespace ActOutlookAddIn.Dialogs
 			{
 				var cmd = SearchButton.Command;
 				// With no bound command nothing happens, and exceptions from the command are
-				// swallowed.
+				// logged.
 				if (cmd == null) return;
 
 				if (cmd.CanExecute(SearchButton))
@@ -78,8 +78,9 @@ namespace ActOutlookAddIn.Dialogs
 					cmd.Execute(SearchButton);
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
+				Services.ServiceContainer.Logger.LogError(ex, nameof(InvokeSearch));
 			}
 
 		}

@@ -33,7 +33,7 @@ namespace ActOutlookAddIn.Dialogs
 			// loop.
 			while (startTime < endTime)
 			{
-				displayName = startTime.ToString(cultureInfo.DateTimeFormat.ShortTimePattern);
+				displayName = startTime.ToString(cultureInfo.DateTimeFormat.ShortTimePattern, cultureInfo);
 				timeItems.Add(new TimeItem
 				{ 
 					DisplayName = displayName,

@@ -123,6 +123,13 @@ namespace ActOutlookAddIn.Tests
 
             Assert.Equal("ann@alpha.example; lee@home.example", reply.To);
             Assert.Equal(string.Empty, reply.BCC);
+
+            // A new search after one that found no page starts on page 1.
+            viewModel.PageCount = 3;
+            viewModel.CurrentPage = 2;
+            viewModel.PageCount = 0;
+            viewModel.CurrentPage = 1;
+            Assert.Equal(1, viewModel.CurrentPage);
         }
 
         [Fact]

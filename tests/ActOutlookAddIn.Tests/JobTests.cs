@@ -101,8 +101,9 @@ namespace ActOutlookAddIn.Tests
         {
             using (var server = new CrmServer(d => { Outlook.SetUp(d); Outlook.Preference(d, "U1_EMAIL/ACTEMAIL/HISTORYINCOMINGOPTION", "None"); }))
             {
-                Outlook.Run(Outlook.Home(server), Outlook.Ready +
-                    "mail inbox from=\"Ann Lee <ann@alpha.example>\" to=pat@home.example cc=bob@alpha.example subject=Plan\nselect inbox 1\nclick QuickAttachToContacts\nwait 1000");
+                // The first mail, a note to myself, has no recipient once my record is left out.
+                Outlook.Run(Outlook.Home(server), Outlook.Ready + "mail inbox from=pat@home.example to=pat@home.example subject=Note\n" +
+                    "mail inbox from=\"Ann Lee <ann@alpha.example>\" to=pat@home.example cc=bob@alpha.example subject=Plan\nselect inbox 1 2\nclick QuickAttachToContacts\nwait 1000");
 
                 var history = server.WaitFor("/api/history", h => h.Count > 0).Single();
                 Assert.Equal(new[] { "c2", "c3" }, CrmServer.Ids(history));
