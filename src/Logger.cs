@@ -47,7 +47,7 @@ namespace ActOutlookAddIn
             // file.
             string logFileName = Path.Combine(logFolder, DateTime.Now.ToString("yyyyMMddHHmmss") + ".log");
 
-            logStream = File.AppendText(logFileName);
+            logStream = new StreamWriter(new FileStream(logFileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite));
         }
 
         public void WriteDebug(string source, string text)

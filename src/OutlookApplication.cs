@@ -315,11 +315,12 @@ namespace ActOutlookAddIn
                 Log.LogDebug($"OutlookApplication_NewMailEx: {d.ReceivedTime} {d.Subject}, {d.Originator.EmailAddress}");
 
                 // Received mail is recorded off the UI thread. MailItemData is built beforehand on
-                // this thread, because the COM MailItem must be read there.
+                // this thread, because the COM MailItem must be read there. A failure is logged.
                 Task.Run(() =>
                 {
                     var result = AddReceivedEmailToHistory(d);
-                });
+                    return result;
+                }).ContinueWith(t => Log.LogError(t.Exception, nameof(AddReceivedEmailToHistory)), TaskContinuationOptions.OnlyOnFaulted);
 
                 Log.LogDebug($"<<OutlookApplication_NewMailEx({m_Application.GetHashCode()})");
             }
@@ -354,7 +355,8 @@ namespace ActOutlookAddIn
                         return;
                     }
 
-                    Task.Run(() => AddReceivedEmailToHistory(d));
+                    Task.Run(() => AddReceivedEmailToHistory(d))
+                        .ContinueWith(t => Log.LogError(t.Exception, nameof(AddReceivedEmailToHistory)), TaskContinuationOptions.OnlyOnFaulted);
                     return;
                 }
                 else if (item is Outlook.AppointmentItem appointment)
@@ -699,7 +701,7 @@ namespace ActOutlookAddIn
                 if (EmailEntryIdCache.AddOrGetExisting(entryId,
                         Application.GetObjectReference(mailItem, Outlook.OlReferenceType.olWeak), EmailEntryIdCacheEvictionPolicy) != null)
                 {
-                    Log.LogDebug($"MailItemCached * {entryId} {mailItem.Subject} {mailItem.HTMLBody.Take(30)} ({mailItem.Size}) already cached");
+                    Log.LogDebug($"MailItemCached * {entryId} {mailItem.Subject} {new string(mailItem.HTMLBody.Take(30).ToArray())} ({mailItem.Size}) already cached");
                     cached = true;
                 }
             }
@@ -1104,8 +1106,7 @@ namespace ActOutlookAddIn
             {
                 Log.LogDebug("DeconstructAddressEntry: ");
                 // If reading the type fails, the entry is treated as an Exchange user and not as a
-                // list. The branches below read AddressEntryUserType again, so a failing entry
-                // throws there.
+                // list.
                 Outlook.OlAddressEntryUserType ret = Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry;
                 try
                 {
@@ -1140,16 +1141,16 @@ namespace ActOutlookAddIn
                         yield return ri;
                     }
                 }
-                else if (addressEntry.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry
-                        || addressEntry.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeRemoteUserAddressEntry)
+                else if (ret == Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry
+                        || ret == Outlook.OlAddressEntryUserType.olExchangeRemoteUserAddressEntry)
                 {
                     Outlook.ExchangeUser exchUser = addressEntry.GetExchangeUser();
                     yield return new RecipientInfo(exchUser.PrimarySmtpAddress, exchUser.Name);
                     exchUser = null;
 
                 }
-                else if (addressEntry.AddressEntryUserType == Outlook.OlAddressEntryUserType.olOutlookContactAddressEntry
-                        || addressEntry.AddressEntryUserType == Outlook.OlAddressEntryUserType.olSmtpAddressEntry)
+                else if (ret == Outlook.OlAddressEntryUserType.olOutlookContactAddressEntry
+                        || ret == Outlook.OlAddressEntryUserType.olSmtpAddressEntry)
                 {
                     yield return new RecipientInfo(addressEntry.Address, addressEntry.Name);
                 }

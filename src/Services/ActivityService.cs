@@ -285,17 +285,21 @@ namespace ActOutlookAddIn.Services
                 globalIdentifier = appItem.GlobalAppointmentID;
                 appWhen = appItem.Start;
 
-                if (appItem.Recipients.Count > 0)
+                Recipients recipients = appItem.Recipients;
+                if (recipients.Count > 0)
                 {
                     // Recipients is a 1-based COM collection. Each one is read on its own so one
                     // bad address entry is logged and skipped.
-                    for (var i = 1; i <= appItem.Recipients.Count; i++)
+                    for (var i = 1; i <= recipients.Count; i++)
                     {
                         try
                         {
-                            Recipient rec = appItem.Recipients[i];
+                            Recipient rec = recipients[i];
+                            AddressEntry entry = rec.AddressEntry;
                             // Only the first address from each entry is used.
-                            addressList.Add(OutlookApplication.DeconstructAddressEntry(rec.AddressEntry).First().EmailAddress);
+                            addressList.Add(OutlookApplication.DeconstructAddressEntry(entry).First().EmailAddress);
+                            Marshal.ReleaseComObject(entry);
+                            Marshal.ReleaseComObject(rec);
                         }
                         catch (Exception e)
                         {
@@ -303,6 +307,7 @@ namespace ActOutlookAddIn.Services
                         }
                     }
                 }
+                Marshal.ReleaseComObject(recipients);
 
                 subject = appItem.Subject;
                 body = appItem.Body;

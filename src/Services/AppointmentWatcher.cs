@@ -123,9 +123,12 @@ namespace ActOutlookAddIn.Services
             // Every lookup below uses the default calendar's store id.
             string storeId = sharedCalFolder.StoreID;
 
-            if (_watchedItems.Count > 0)
+            // The scan runs over a copy, so an item added meanwhile waits for the next scan.
+            List<AppointmentWatchItem> watchedItems;
+            lock (locker) watchedItems = _watchedItems.ToList();
+            if (watchedItems.Count > 0)
             {
-                foreach (AppointmentWatchItem aptWatchItem in _watchedItems)
+                foreach (AppointmentWatchItem aptWatchItem in watchedItems)
                 {
                     Outlook.AppointmentItem aptItem = null;
                     try
@@ -149,8 +152,7 @@ namespace ActOutlookAddIn.Services
 
                     try
                     {
-                        // Blocks on the delete. Removals are collected rather than applied because
-                        // the list is being enumerated.
+                        // Blocks on the delete. Removals are collected and applied after the loop.
                         var success = activityService.DeleteActivtyFromActCalendar(aptWatchItem.ActItemId).Result;
                         if (success)
                             AddToDeletedItems(aptWatchItem);

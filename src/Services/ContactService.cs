@@ -83,11 +83,11 @@ namespace ActOutlookAddIn.Services
         public IEnumerable<Contact> LoadSelectedCompanyContacts(string companyId)
         {
             _logSupport.BeginMethod(TypeName, "LoadSelectedCompanyContacts");
-            var client = new HttpClient();
+            using var client = new HttpClient();
             dynamic authBundle = Crypto.GetAuthBundle();
             AddDefaultHeaders(client, authBundle);
              string uri = string.Format("{0}/api/companies/{1}/contacts", authBundle.WebAPIUrl, companyId);
-            var response = client.GetAsync(uri).Result;
+            using var response = client.GetAsync(uri).Result;
             // A non-success status or an empty body ends the sequence without yielding items and
             // without throwing.
             if (response.IsSuccessStatusCode)
@@ -155,11 +155,11 @@ namespace ActOutlookAddIn.Services
         public IEnumerable<Contact> LoadSelectedGroupContacts(string groupId)
         {
             _logSupport.BeginMethod(TypeName, "LoadSelectedGroupContacts");
-            var client = new HttpClient();
+            using var client = new HttpClient();
             dynamic authBundle = Crypto.GetAuthBundle();
             AddDefaultHeaders(client, authBundle);
             string uri = string.Format("{0}/api/groups/{1}/contacts", authBundle.WebAPIUrl, groupId);
-            var response = client.GetAsync(uri).Result;
+            using var response = client.GetAsync(uri).Result;
             if (response.IsSuccessStatusCode)
             {
                 var settings = new JsonSerializerSettings();

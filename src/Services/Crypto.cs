@@ -31,7 +31,7 @@ namespace ActOutlookAddIn.Services
             dynamic authBundle = new System.Dynamic.ExpandoObject();
             // Only address book entry 1 is read here; if the key is absent the bundle comes back
             // with none of its members set.
-            RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\ACT\\APFWOutlookAddressBooks\\1");// Crypto - during initialization - defaults always will be 1.
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\ACT\\APFWOutlookAddressBooks\\1");// Crypto - during initialization - defaults always will be 1.
             if (key == null) return authBundle;
 
             object user = key.GetValue("user");

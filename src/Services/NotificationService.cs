@@ -60,8 +60,7 @@ namespace ActOutlookAddIn.Services
         }
 
         /// <summary>
-        /// Only the latest failed-to-connect form is held; showing a second one overwrites the
-        /// reference before the first closes.
+        /// Only the latest failed-to-connect form is held; each form is disposed when it closes.
         /// </summary>
         private FailedToConnectMessageForm _unableToShow;
         public void ShowUnableToConnectNotification()
@@ -73,11 +72,10 @@ namespace ActOutlookAddIn.Services
 
         private void _unableToShow_Closed(object sender, EventArgs e)
         {
-            // The handler uses the field rather than sender, so it disposes whichever form the
-            // field holds at that moment.
-            _unableToShow.Closed -= _unableToShow_Closed;
-            _unableToShow.Dispose();
-            _unableToShow = null;
+            var form = (FailedToConnectMessageForm)sender;
+            form.Closed -= _unableToShow_Closed;
+            form.Dispose();
+            if (_unableToShow == form) _unableToShow = null;
         }
     }
 }

@@ -119,7 +119,8 @@ namespace ActOutlookAddIn.Services
                     // used by Preferences, or an existing one is posted as new.
                     if (Preferences.TryGetValue(chgPreference.Key, out preference))
                     {
-                        // existing preference - updated
+                        // existing preference - updated; the old value comes back if the server refuses
+                        object oldValue = preference.Value;
                         preference.Value = chgPreference.Value;
 
                         _logSupport.LogDebug($"PreferencesPutAsync({preference.Name} [{preference.Value}])");
@@ -132,15 +133,14 @@ namespace ActOutlookAddIn.Services
                             _logSupport.LogDebug($"preferencesResponse.StatusCode {response.StatusCode} - Id {response.Result.Id}");
 
                             AddToChangeSummary(changeSummary, "EDITED", chgPreference);
-                            // Stored under preference.Name as returned from the cache, which
-                            // matches the normalised key only if the name had no lower case or
-                            // spaces.
-                            Preferences[preference.Name] = preference;
+                            // Stored under the key it was found by.
+                            Preferences[chgPreference.Key] = preference;
                         }
                         else
                         {
                             _logSupport.LogDebug($"preferencesResponse.StatusCode {response.StatusCode}");
 
+                            preference.Value = oldValue;
                             AddToChangeSummary(changeSummary, "FAILED", chgPreference);
                         }
                     }
