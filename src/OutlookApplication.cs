@@ -316,11 +316,8 @@ namespace ActOutlookAddIn
 
                 // Received mail is recorded off the UI thread. MailItemData is built beforehand on
                 // this thread, because the COM MailItem must be read there. A failure is logged.
-                Task.Run(() =>
-                {
-                    var result = AddReceivedEmailToHistory(d);
-                    return result;
-                }).ContinueWith(t => Log.LogError(t.Exception, nameof(AddReceivedEmailToHistory)), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => AddReceivedEmailToHistory(d))
+                    .ContinueWith(t => Log.LogError(t.Exception, nameof(AddReceivedEmailToHistory)), TaskContinuationOptions.OnlyOnFaulted);
 
                 Log.LogDebug($"<<OutlookApplication_NewMailEx({m_Application.GetHashCode()})");
             }

@@ -3,7 +3,6 @@ using ActOutlookAddIn.Services;
 using Act.WebAPI;
 using Microsoft.Office.Interop.Outlook;
 using System;
-using System.Runtime.InteropServices;
 using System.Windows.Input;
 
 namespace ActOutlookAddIn.Commands
