@@ -400,7 +400,7 @@ namespace ActOutlookAddIn
         {
             _log.LogDebug($">>{nameof(AttachToContacts_Click)}: Id {e.Control.Id} / Tag {e.Control.Tag}");
             var selection = OutlookApplication.ExplorerWindows[0].Selection;
-            if (!selection.EnsureMainItems()) return;
+            if (!selection.EnsureMailItems()) return;
 
 
             OptionsWrapper preferences = HistoryRecordingOptions.GetActivePreferences();
@@ -419,10 +419,10 @@ namespace ActOutlookAddIn
 
                 d.ShowDialog();
                 if ((vm.Selected == null || vm.Selected.Count == 0) || d._Cancelled) return;
-                var contacts = vm.Selected.Select(cho => new Act.WebAPI.Contracts.EmbeddedContact
+                var contacts = vm.Selected.Select(contact => new Act.WebAPI.Contracts.EmbeddedContact
                 {
-                    DisplayName = cho.FullName,
-                    Id = cho.Id
+                    DisplayName = contact.FullName,
+                    Id = contact.Id
                 }).ToList();
 
 
@@ -609,7 +609,7 @@ namespace ActOutlookAddIn
                     emailList.AddFromRoot(mailItem);
                 }
 
-                emailList.AddCurrentUser();
+                emailList.RemoveCurrentUser();
 
 
                 Services.IContactService contacts = activeDb.Contacts;

@@ -62,7 +62,7 @@ namespace ActOutlookAddIn
         }
 
         /// <see cref="OutlookApplication.MailItemData"/>
-        public void AddCurrentUser()
+        public void RemoveCurrentUser()
         {
             var curUser = OutlookApplication.GetCurrentOutlookUserEmail();
             if (this.Contains(curUser.EmailAddress))

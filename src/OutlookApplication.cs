@@ -817,8 +817,8 @@ namespace ActOutlookAddIn
                 }
                 EntryID = (string)m.EntryID;
 
-                string _parentEntryID = ((Outlook.Folder)m.Parent).EntryID;
-                _log.LogDebug("_parentEntryID ID" + _parentEntryID);
+                string parentEntryID = ((Outlook.Folder)m.Parent).EntryID;
+                _log.LogDebug("parentEntryID ID" + parentEntryID);
                 _log.LogDebug("m.parent Name" + ((Outlook.Folder)m.Parent).Name);
                 // MailItemRootFolder is still at its default here, so this log line never shows
                 // the real folder.
@@ -833,12 +833,12 @@ namespace ActOutlookAddIn
 
                 if (email != null)
                 {
-                    if (email.SentFolderTreeIds.Contains(_parentEntryID))
+                    if (email.SentFolderTreeIds.Contains(parentEntryID))
                     {
                         this.MailItemRootFolder = OutlookApplication.MailItemRootFolder.Sent;
                         SentOn = GetDateValue(m.SentOn);
                     }
-                    else if (email.InboxFolderTreeIds.Contains(_parentEntryID))
+                    else if (email.InboxFolderTreeIds.Contains(parentEntryID))
                     {
                         this.MailItemRootFolder = OutlookApplication.MailItemRootFolder.Inbox;
                     }

@@ -102,7 +102,7 @@ namespace ActOutlookAddIn
 
         void OutlookExplorer_InvalidateControl(object sender, InvalidateEventArgs e)
         {
-            OutlookExplorer oInsp = null;
+            OutlookExplorer oExpl = null;
 
             try
             {
@@ -110,9 +110,9 @@ namespace ActOutlookAddIn
 
                 // A sender of any other type throws InvalidCastException here, which is caught and
                 // logged.
-                oInsp = (OutlookExplorer)sender;
+                oExpl = (OutlookExplorer)sender;
 
-                _log.LogDebug($"OutlookExplorer_InvalidateControl({oInsp?.GetHashCode()})");
+                _log.LogDebug($"OutlookExplorer_InvalidateControl({oExpl?.GetHashCode()})");
 
                 // InvalidateControl makes Office call the control's callbacks again, refreshing
                 // its label, state or visibility.
@@ -127,7 +127,7 @@ namespace ActOutlookAddIn
             }
             finally
             {
-                oInsp = null;
+                oExpl = null;
             }
         }
 

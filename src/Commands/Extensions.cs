@@ -121,7 +121,7 @@ namespace ActOutlookAddIn.Commands
         /// True only when the selection is not empty and every item is a MailItem; indexes start at
         /// 1 as in Outlook collections.
         /// </summary>
-        public static bool EnsureMainItems(this OfficeInterops.Selection selection)
+        public static bool EnsureMailItems(this OfficeInterops.Selection selection)
         {
             if (selection.Count == 0)
             {

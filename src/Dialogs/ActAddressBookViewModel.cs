@@ -487,18 +487,18 @@ namespace ActOutlookAddIn.Dialogs
                     // Recipients are sorted into To, CC and BCC by type, and any other type is
                     // ignored. Each field is joined with ';', the separator AddSelectedToEmail
                     // splits on.
-                    foreach (Recipient item2 in mailItem.Recipients)
+                    foreach (Recipient recipient in mailItem.Recipients)
                     {
-                        switch ((OlMailRecipientType) item2.Type)
+                        switch ((OlMailRecipientType) recipient.Type)
                         {
                             case OlMailRecipientType.olTo:
-                                to.Add(item2.Address);
+                                to.Add(recipient.Address);
                                 break;
                             case OlMailRecipientType.olCC:
-                                cc.Add(item2.Address);
+                                cc.Add(recipient.Address);
                                 break;
                             case OlMailRecipientType.olBCC:
-                                bcc.Add(item2.Address);
+                                bcc.Add(recipient.Address);
                                 break;
                         }
                     }

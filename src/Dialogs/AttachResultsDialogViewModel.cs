@@ -63,7 +63,7 @@ namespace ActOutlookAddIn.Dialogs
         {
             this._database = database;
             this.OkCommand = new CommandBase(this.CanOk, this.DoOk);
-            this.AttachToNewContactCommand = new CommandBase(this.CanManage, this.DoManage);
+            this.AttachToNewContactCommand = new CommandBase(this.CanAttachToNew, this.DoAttachToNew);
             this.AttachToDifferentContactCommand = new CommandBase(this.CanAttachToDiff, this.DoAttachToDiff);
             this.ExistingContacts = new BindingList<Contact>();
             this.UnmatchedContacts = new BindingList<Contact>();
@@ -129,7 +129,7 @@ namespace ActOutlookAddIn.Dialogs
             return this.SelectedUnmatched != null;
         }
 
-        private async void DoManage(object obj)
+        private async void DoAttachToNew(object obj)
         {
             // The new-contact form is seeded from the selected unmatched entry.
             var dialog = new NewContact(this._selectedUnmatched)
@@ -166,7 +166,7 @@ namespace ActOutlookAddIn.Dialogs
             }
         }
 
-        private bool CanManage(object arg)
+        private bool CanAttachToNew(object arg)
         {
             return this.SelectedUnmatched != null;
         }

@@ -11,7 +11,7 @@ namespace ActOutlookAddIn.Dialogs
 	/// </summary>
 	public class FailedToConnectMessageForm : Form
 	{
-		private string _info;
+		private string _uiCultureName;
 		private System.Windows.Forms.Label lblMessage;
 		private System.Windows.Forms.LinkLabel lnkActHelpUrl;
 		private System.Windows.Forms.Button btnClose;
@@ -25,7 +25,7 @@ namespace ActOutlookAddIn.Dialogs
 
 			// The UI culture name is read once, so later culture changes on this thread leave the
 			// link unchanged.
-			_info = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
+			_uiCultureName = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
 
 			ConfigureStrings();
 		}
@@ -40,7 +40,7 @@ namespace ActOutlookAddIn.Dialogs
 
 			// Only the exact names "de" and "fr" (any case) pick another page; every other name,
 			// including region-specific ones, keeps en-us.
-			switch (_info.ToLower())
+			switch (_uiCultureName.ToLower())
 			{
 				case "de":
 					culture = "de";

@@ -98,15 +98,15 @@ namespace ActOutlookAddIn.Dialogs
 		{
 			try
 			{
-                string _contactIDs = string.Empty;
+                string contactIDs = string.Empty;
                 // Builds a comma list with no leading comma, e.g. two ids give "id1,id2". No ids
                 // give an empty string. A null array ends LogOn before any navigation.
                 foreach (var id in this._contactGuids)
                 {
-					if (_contactIDs != string.Empty)
-                        _contactIDs += ",";
+					if (contactIDs != string.Empty)
+                        contactIDs += ",";
 
-                    _contactIDs += id.ToString();
+                    contactIDs += id.ToString();
                 }
                 
 
@@ -121,7 +121,7 @@ namespace ActOutlookAddIn.Dialogs
                                                     HttpUtility.UrlEncode(this.displayName),
                                                     HttpUtility.UrlEncode(this.emailAddress),
                                                     HttpUtility.UrlEncode(safeRedirectURL.OriginalString),
-                                                    HttpUtility.UrlEncode(_contactIDs),
+                                                    HttpUtility.UrlEncode(contactIDs),
 													HttpUtility.UrlEncode(this._creationTime),
 													HttpUtility.UrlEncode(subject),
 													HttpUtility.UrlEncode(this._body)

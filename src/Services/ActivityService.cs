@@ -34,7 +34,7 @@ namespace ActOutlookAddIn.Services
         private const int HISTORYTYPE2_EMAIL_ATTACHMENT = 102;
         private const string TypeName = "ActivityService";
         private ILogSupport _logSupport;
-        private IApiClient _aplClient;
+        private IApiClient _apiClient;
         private IAttachmentsClient _attachmentsClient;
         private IPreferenceService _preferenceService;
         private IContactService _contactService;
@@ -52,7 +52,7 @@ namespace ActOutlookAddIn.Services
             IContactService contacts, ILogSupport logSupport)
         {
             _logSupport = logSupport;
-            _aplClient = client;
+            _apiClient = client;
             _attachmentsClient = attachments;
             _preferenceService = preferenceService;
             _contactService = contacts;
@@ -130,7 +130,7 @@ namespace ActOutlookAddIn.Services
 
                 _logSupport.LogDebug("HistoryPostAsync(history)");
                 // The rest of the method may run on a different thread from the caller's.
-                var historyResponse = await _aplClient.HistoryPostAsync(history).ConfigureAwait(false);
+                var historyResponse = await _apiClient.HistoryPostAsync(history).ConfigureAwait(false);
                 _logSupport.LogDebug(
                     $"historyResponse.StatusCode {historyResponse.StatusCode} - Id {historyResponse.Result.Id}");
                 // The id is set before the upload, so a failed upload is only logged and the
@@ -216,7 +216,7 @@ namespace ActOutlookAddIn.Services
                     $"{activityOccurrence.ActivityTypeName} {activityOccurrence.Location} {activityOccurrence.Subject} {activityOccurrence.StartTime} {activityOccurrence.EndTime}");
 
                 _logSupport.LogDebug("ContactPostAsync(contact)");
-                ApiResponse<ActivityOccurrence> response = await _aplClient.ActivitiesPostAsync(activityOccurrence).ConfigureAwait(false);
+                ApiResponse<ActivityOccurrence> response = await _apiClient.ActivitiesPostAsync(activityOccurrence).ConfigureAwait(false);
                 _logSupport.LogDebug(
                     $"contactResponse.StatusCode {response.StatusCode} - Id {response.Result.Id}");
                 activityOccurrenceId = response.Result.Id;
@@ -245,7 +245,7 @@ namespace ActOutlookAddIn.Services
                     $"{activityOccurrence.ActivityTypeName} {activityOccurrence.Location} {activityOccurrence.Subject} {activityOccurrence.StartTime} {activityOccurrence.EndTime}");
 
                 _logSupport.LogDebug("ContactPostAsync(contact)");
-                ApiResponse<ActivityOccurrence> response = await _aplClient.ActivitiesPutAsync(activityOccurrence.Id, activityOccurrence).ConfigureAwait(false);
+                ApiResponse<ActivityOccurrence> response = await _apiClient.ActivitiesPutAsync(activityOccurrence.Id, activityOccurrence).ConfigureAwait(false);
                 _logSupport.LogDebug(
                     $"contactResponse.StatusCode {response.StatusCode} - Id {response.Result.Id}");
                 activityOccurrenceId = response.Result.Id;
@@ -467,7 +467,7 @@ namespace ActOutlookAddIn.Services
             ApiResponse<object> response = null;
             try
             {
-                response = await _aplClient.ActivitiesDeleteAsync(id);
+                response = await _apiClient.ActivitiesDeleteAsync(id);
                 // NotFound counts as success: an activity already gone is treated as deleted, so
                 // its watch entry is dropped.
                 if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.NoContent ||
@@ -490,12 +490,12 @@ namespace ActOutlookAddIn.Services
             try
             {
                 // Blocks until the API call finishes.
-                var resu = _aplClient.ActivityGetByGlobalIdAsync(globalId).Result;
-                if (resu.StatusCode == HttpStatusCode.OK)
+                var response = _apiClient.ActivityGetByGlobalIdAsync(globalId).Result;
+                if (response.StatusCode == HttpStatusCode.OK)
                 {
                     // Takes the first match. An empty list throws here and is logged, and the
                     // appointment is then treated as new.
-                    return resu.Result[0];
+                    return response.Result[0];
                 }
             }
             catch (Exception e)
@@ -516,7 +516,7 @@ namespace ActOutlookAddIn.Services
             _logSupport.BeginMethod(TypeName, "BuildHistoryTypeCache");
             try
             {
-                var response = await _aplClient.HistoryTypesGetAsync().ConfigureAwait(false);
+                var response = await _apiClient.HistoryTypesGetAsync().ConfigureAwait(false);
                 // get the HistoryTypes and build the HistoryTypecache
                 foreach (var type in response.Result)
                 {
@@ -544,7 +544,7 @@ namespace ActOutlookAddIn.Services
             _logSupport.BeginMethod(TypeName, "BuildActivityTypeCache");
             try
             {
-                var response = await _aplClient.ActivityTypesGetAsync().ConfigureAwait(false);
+                var response = await _apiClient.ActivityTypesGetAsync().ConfigureAwait(false);
                 // Replaces the whole list in the server's order, which CreateActivity relies on
                 // when it picks types by index.
                 ActivityTypeCache = response.Result.ToList();
@@ -569,7 +569,7 @@ namespace ActOutlookAddIn.Services
             _logSupport.BeginMethod(TypeName, "BuildPriorityTypeCache");
             try
             {
-                var response = await _aplClient.ActivityPrioritiesGetAsync(CancellationToken.None).ConfigureAwait(false);
+                var response = await _apiClient.ActivityPrioritiesGetAsync(CancellationToken.None).ConfigureAwait(false);
                 // Keeps active priorities only, with a null IsActive counted as inactive. They are
                 // ordered by Id, with a null Id counted as 0.
                 PriorityTypeCache = response.Result.Where(p => p.IsActive.GetValueOrDefault()).OrderBy(p => p.Id.GetValueOrDefault()).ToList();

@@ -206,20 +206,20 @@ namespace ActOutlookAddIn.Services
         }
 
 
-        public async Task<List<Contact>> GetContactFromEmail(string emailAddress, List<string> addtionalEmailAddresses)
+        public async Task<List<Contact>> GetContactFromEmail(string emailAddress, List<string> additionalSearchFields)
         {
            
             QueryOptions options = new QueryOptions();
             List<string> queryParts = new List<string>();
 
-            if (addtionalEmailAddresses == null || addtionalEmailAddresses.Count == 0)
+            if (additionalSearchFields == null || additionalSearchFields.Count == 0)
             {
                 options.Filter = $"tolower(emailaddress) eq '{emailAddress.ToLower().Replace("'", "''")}'";
             }
             else
             {
-                _logSupport.LogDebug($"Multiple Email fields searched = {string.Join(",", addtionalEmailAddresses)}");
-                foreach (string field in addtionalEmailAddresses)
+                _logSupport.LogDebug($"Multiple Email fields searched = {string.Join(",", additionalSearchFields)}");
+                foreach (string field in additionalSearchFields)
                 {
                     queryParts.Add($"tolower({field}) eq '{emailAddress.ToLower().Replace("'", "''")}'");
                 }
@@ -242,13 +242,13 @@ namespace ActOutlookAddIn.Services
         /// is added once for each match. The result is never null and is empty when nothing
         /// matched.
         /// </summary>
-        public async Task<List<Contact>> GetContactsFromEmail(List<string> contactEmails, List<string> additionalEmailAddresses)
+        public async Task<List<Contact>> GetContactsFromEmail(List<string> contactEmails, List<string> additionalSearchFields)
         {
             List<Contact> contacts = new List<Contact>();
 
             foreach (var item in contactEmails)
             {
-                List<Contact> searchedContacts = await GetContactFromEmail(item, additionalEmailAddresses);
+                List<Contact> searchedContacts = await GetContactFromEmail(item, additionalSearchFields);
                 if (searchedContacts != null && searchedContacts.Count > 0)
                     contacts.AddRange(searchedContacts);
             }

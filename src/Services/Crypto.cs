@@ -34,30 +34,30 @@ namespace ActOutlookAddIn.Services
             using RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\ACT\\APFWOutlookAddressBooks\\1");// Crypto - during initialization - defaults always will be 1.
             if (key == null) return authBundle;
 
-            object user = key.GetValue("user");
-            string User = (user != null) ? user.ToString() : string.Empty;
+            object value = key.GetValue("user");
+            string user = (value != null) ? value.ToString() : string.Empty;
 
             // A missing password value is still passed to Decrypt as an empty string.
-            user = key.GetValue("password");
-            string password = (user != null) ? user.ToString() : string.Empty;
+            value = key.GetValue("password");
+            string password = (value != null) ? value.ToString() : string.Empty;
             password = Decrypt(password);
 
-            user = key.GetValue("host");
-            string host = (user != null) ? user.ToString() : string.Empty;
+            value = key.GetValue("host");
+            string host = (value != null) ? value.ToString() : string.Empty;
 
-            user = key.GetValue("database");
-            string database = (user != null) ? user.ToString() : string.Empty;
+            value = key.GetValue("database");
+            string database = (value != null) ? value.ToString() : string.Empty;
 
-            user = key.GetValue("WebAPIURL");
-            string WebAPIURL = (user != null) ? user.ToString() : string.Empty;
+            value = key.GetValue("WebAPIURL");
+            string webApiUrl = (value != null) ? value.ToString() : string.Empty;
 
             // Every member except a missing key falls back to an empty string, so callers see
             // empty text rather than null.
-            authBundle.User = User;
+            authBundle.User = user;
             authBundle.Password = password;
             authBundle.Host = host;
             authBundle.Database = database;
-            authBundle.WebAPIUrl = WebAPIURL;
+            authBundle.WebAPIUrl = webApiUrl;
 
             return authBundle;
         }

@@ -62,20 +62,20 @@ namespace ActOutlookAddIn.Services
         /// <summary>
         /// Only the latest failed-to-connect form is held; each form is disposed when it closes.
         /// </summary>
-        private FailedToConnectMessageForm _unableToShow;
+        private FailedToConnectMessageForm _unableToConnectForm;
         public void ShowUnableToConnectNotification()
         {
-            _unableToShow = new FailedToConnectMessageForm();
-            _unableToShow.Closed += _unableToShow_Closed;
-            _unableToShow.Show();
+            _unableToConnectForm = new FailedToConnectMessageForm();
+            _unableToConnectForm.Closed += UnableToConnectForm_Closed;
+            _unableToConnectForm.Show();
         }
 
-        private void _unableToShow_Closed(object sender, EventArgs e)
+        private void UnableToConnectForm_Closed(object sender, EventArgs e)
         {
             var form = (FailedToConnectMessageForm)sender;
-            form.Closed -= _unableToShow_Closed;
+            form.Closed -= UnableToConnectForm_Closed;
             form.Dispose();
-            if (_unableToShow == form) _unableToShow = null;
+            if (_unableToConnectForm == form) _unableToConnectForm = null;
         }
     }
 }

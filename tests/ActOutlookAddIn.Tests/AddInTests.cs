@@ -39,7 +39,7 @@ namespace ActOutlookAddIn.Tests
         {
             var mail = _session.Mail(_session.InboxFiled, _ann, "pat@home.example", "bob@alpha.example", "Attach job");
             var selection = new Selection(new object[] { mail });
-            Assert.True(selection.EnsureMainItems());
+            Assert.True(selection.EnsureMailItems());
 
             var emails = new ContactEmailList();
             emails.AddFromSelection(selection);
@@ -72,7 +72,7 @@ namespace ActOutlookAddIn.Tests
             var mail = new OutlookApplication.MailItemData(_session.Mail(_session.SentFiled, _me, "ann@alpha.example;pat@home.example", "bob@alpha.example"));
             var emails = new ContactEmailList();
             emails.AddFromRoot(mail);
-            emails.AddCurrentUser();
+            emails.RemoveCurrentUser();
             var invitees = Database.Contacts.GetContactsFromEmail(emails, Database.Contacts.EmailFields().Result).Result;
             Assert.Equal(new[] { "c2", "c3" }, invitees.Select(c => c.Id).OrderBy(i => i));
 
