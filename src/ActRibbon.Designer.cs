@@ -527,9 +527,7 @@ namespace ActOutlookAddIn
             viewModel.IsPrivate = options.HistoryAttachIsPrivate;
             viewModel.Subject = subject;
             viewModel.Actions = mailActions;
-            if (dialog.ShowDialog() == true)
-            {
-            }
+            dialog.ShowDialog();
         }
 
         private void CreateHistoryItems(OutlookApplication.MailItemData mailItem, ContactMatchLists contacts, CreateActionList mailActions, string subject, OptionsWrapper wrapper)

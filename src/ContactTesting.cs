@@ -31,8 +31,7 @@ namespace ActOutlookAddIn
                .Select(l =>
                {
                    _logger.LogDebug($"LoadTestContacts (l = {l})");
-                   var line = l;
-                   var items = line.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                   var items = l.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                    return new Contact()
                    {
                        FirstName = items[0],
@@ -76,13 +75,11 @@ namespace ActOutlookAddIn
                .Select(l =>
                {
                    _logger.LogDebug($"LoadTestPreferences (l = {l})");
-                   var lines = l;
-                   var items = lines.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                   var value = items[1];
+                   var items = l.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                    return new Preference()
                    {
                        Name = items[0],
-                       Value = value
+                       Value = items[1]
                    };
                })
                .Select(p =>
@@ -120,8 +117,7 @@ namespace ActOutlookAddIn
                .Select(l =>
                {
                    _logger.LogDebug($"DeleteTestContacts (l = {l})");
-                   var lines = l;
-                   var items = lines.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                   var items = l.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                    return items[0];
                })
                .Select(cId =>
@@ -159,9 +155,8 @@ namespace ActOutlookAddIn
                .Select(l =>
                {
                    _logger.LogDebug($"EditTestContacts (l = {l})");
-                   var lines = l;
                    // Each line is "id,first,last,company,email". It needs five non-empty fields.
-                   var items = lines.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                   var items = l.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                    return new Contact()
                    {
                        Id = items[0],

@@ -8,11 +8,11 @@ namespace ActOutlookAddIn
 {
     public class LogEntry
     {
-        public int managedThreadId = new int();
-        public int currentWin32ThreadId = new int();
-        public bool isThreadPoolThread = new bool();
-        public bool isBackground = new bool();
-        public ApartmentState apartmentState = new ApartmentState();
+        public int managedThreadId;
+        public int currentWin32ThreadId;
+        public bool isThreadPoolThread;
+        public bool isBackground;
+        public ApartmentState apartmentState;
         public string source;
         public string text;
     }
@@ -39,7 +39,7 @@ namespace ActOutlookAddIn
 
             if (!Directory.Exists(logFolder))
             {
-                DirectoryInfo di = Directory.CreateDirectory(logFolder);
+                Directory.CreateDirectory(logFolder);
             }
 
             // Each Logger gets one file named by local start time to the second

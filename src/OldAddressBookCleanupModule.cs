@@ -35,9 +35,7 @@ namespace ActOutlookAddIn
                 {
                     Folder contactsFolder = Globals.ThisAddIn.outlookApplicationWrapper.Session.GetDefaultFolder(OlDefaultFolders.olFolderContacts) as Folder;
 
-                    Folders folders = null;
-
-                    folders = contactsFolder?.Folders;
+                    Folders folders = contactsFolder?.Folders;
 
                     // This is a case-sensitive, culture-aware prefix match, so a name such as
                     // "Act! Address Book (2)" also matches.

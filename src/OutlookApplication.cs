@@ -63,7 +63,7 @@ namespace ActOutlookAddIn
             // make sure the latest custom fields, entities, etc are loaded from the server
             try
             {
-                bool response = await database.RefreshServerCache();
+                await database.RefreshServerCache();
             }
             catch (Exception ex)
             {
@@ -278,7 +278,7 @@ namespace ActOutlookAddIn
                 Log.LogDebug($"OutlookApplication_ItemSend: {d.SentOn} {d.Subject}, {d.Originator.EmailAddress}");
                 // This runs on the event thread. AddSentEmailToHistory blocks on .Result and may
                 // show a modal dialog, so the send event waits until both finish.
-                bool added = AddSentEmailToHistory(d);
+                AddSentEmailToHistory(d);
                 
                 Log.LogDebug($"<<OutlookApplication_ItemSend({m_Application.GetHashCode()}, {item.GetHashCode()}");
             }
@@ -430,7 +430,7 @@ namespace ActOutlookAddIn
             IPreferenceService database = hostDatabase.Preferences;
             // HistoryRecordOption is an integer that is cast to the enum. Zero is treated as None,
             // which matches the check in SentItems_Add.
-            HistoryEmailRecordingOption option = (HistoryEmailRecordingOption)Enum.ToObject(typeof(HistoryEmailRecordingOption), database.HistoryRecordOption);
+            HistoryEmailRecordingOption option = (HistoryEmailRecordingOption)database.HistoryRecordOption;
 
             if (option == HistoryEmailRecordingOption.None)
                 return true;
@@ -448,7 +448,7 @@ namespace ActOutlookAddIn
             }
             catch (Exception ex)
             {
-                Log.LogDebug("Error GetCurrentOutlookUserEmail(): " + ex.Message.ToString() + ex.StackTrace);
+                Log.LogDebug("Error GetCurrentOutlookUserEmail(): " + ex.Message + ex.StackTrace);
             }
 
             // no duplicates, and don't accidentally add the originator twice
@@ -552,9 +552,7 @@ namespace ActOutlookAddIn
             viewModel.Subject = mailItemData.Subject;
             viewModel.Actions = mailActions;
 
-            if (dialog.ShowDialog().GetValueOrDefault())
-            {
-            }
+            dialog.ShowDialog();
         }
 
         /// <summary>
@@ -599,7 +597,7 @@ namespace ActOutlookAddIn
                     contact.RemoveAll(c => c.IsUser.GetValueOrDefault());
                 }
                 
-                string historyId = await activityService.AddHistory(EmailOrigination.Recieved, contact, mailItemData, prefs.ReceivedEmailHistoryType, prefs.AdminAllowEmailAttachments, prefs.ReceivedHistoryIsPrivate, true);
+                await activityService.AddHistory(EmailOrigination.Recieved, contact, mailItemData, prefs.ReceivedEmailHistoryType, prefs.AdminAllowEmailAttachments, prefs.ReceivedHistoryIsPrivate, true);
             }
             else
             {
@@ -751,23 +749,10 @@ namespace ActOutlookAddIn
             private const string PR_MESSAGE_FLAGS = "http://schemas.microsoft.com/mapi/proptag/0x0E070003";
             private const string PR_MSGFLAG_UNSENT = "http://schemas.microsoft.com/mapi/proptag/0x10800003";
             private static readonly ILogSupport _log = ServiceContainer.Current.Get<ILogSupport>();
-            /// <summary>
-            /// The array holds one default element, which has the value 0. So ORIGINATORTYPE
-            /// contains the enum value 0.
-            /// </summary>
-            public static HashSet<Microsoft.Office.Interop.Outlook.OlMailRecipientType> ORIGINATORTYPE = new HashSet<Microsoft.Office.Interop.Outlook.OlMailRecipientType>(new Microsoft.Office.Interop.Outlook.OlMailRecipientType[1]);
-            public static HashSet<Microsoft.Office.Interop.Outlook.OlMailRecipientType> TOTYPE = new HashSet<Microsoft.Office.Interop.Outlook.OlMailRecipientType>(new Microsoft.Office.Interop.Outlook.OlMailRecipientType[1]
-            {
-          Microsoft.Office.Interop.Outlook.OlMailRecipientType.olTo
-            });
-            public static HashSet<Microsoft.Office.Interop.Outlook.OlMailRecipientType> CCTYPE = new HashSet<Microsoft.Office.Interop.Outlook.OlMailRecipientType>(new Microsoft.Office.Interop.Outlook.OlMailRecipientType[1]
-            {
-          Microsoft.Office.Interop.Outlook.OlMailRecipientType.olCC
-            });
-            public static HashSet<Microsoft.Office.Interop.Outlook.OlMailRecipientType> BCCTYPE = new HashSet<Microsoft.Office.Interop.Outlook.OlMailRecipientType>(new Microsoft.Office.Interop.Outlook.OlMailRecipientType[1]
-            {
-          Microsoft.Office.Interop.Outlook.OlMailRecipientType.olBCC
-            });
+            public static HashSet<Outlook.OlMailRecipientType> ORIGINATORTYPE = new HashSet<Outlook.OlMailRecipientType> { Outlook.OlMailRecipientType.olOriginator };
+            public static HashSet<Outlook.OlMailRecipientType> TOTYPE = new HashSet<Outlook.OlMailRecipientType> { Outlook.OlMailRecipientType.olTo };
+            public static HashSet<Outlook.OlMailRecipientType> CCTYPE = new HashSet<Outlook.OlMailRecipientType> { Outlook.OlMailRecipientType.olCC };
+            public static HashSet<Outlook.OlMailRecipientType> BCCTYPE = new HashSet<Outlook.OlMailRecipientType> { Outlook.OlMailRecipientType.olBCC };
             public List<RecipientInfo> All { get; } = new List<RecipientInfo>();
 
             public string MSGFileName { get; } = Path.ChangeExtension(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), @"msg");
@@ -815,7 +800,7 @@ namespace ActOutlookAddIn
                         OutlookApplication._ReleaseComObject(pa);
                     }
                 }
-                EntryID = (string)m.EntryID;
+                EntryID = m.EntryID;
 
                 string parentEntryID = ((Outlook.Folder)m.Parent).EntryID;
                 _log.LogDebug("parentEntryID ID" + parentEntryID);
@@ -856,9 +841,9 @@ namespace ActOutlookAddIn
                 _log.LogDebug("Originator:" + OutlookApplication.GetSenderEmail(m));
                 Originator = OutlookApplication.GetSenderEmail(m);
                 _log.LogDebug("Before desconstruct");
-                To = OutlookApplication.DeconstructRecipients(m.Recipients, TOTYPE).ToList<RecipientInfo>();
-                CC = OutlookApplication.DeconstructRecipients(m.Recipients, CCTYPE).ToList<RecipientInfo>();
-                BCC = OutlookApplication.DeconstructRecipients(m.Recipients, BCCTYPE).ToList<RecipientInfo>();
+                To = OutlookApplication.DeconstructRecipients(m.Recipients, TOTYPE).ToList();
+                CC = OutlookApplication.DeconstructRecipients(m.Recipients, CCTYPE).ToList();
+                BCC = OutlookApplication.DeconstructRecipients(m.Recipients, BCCTYPE).ToList();
                 // All lists To, CC, then BCC. A recipient in more than one list, or reached
                 // through more than one distribution list, appears more than once.
                 All.AddRange(To);
@@ -889,12 +874,11 @@ namespace ActOutlookAddIn
                     // This matches an img tag with attributes, plus an optional closing tag. An
                     // img tag written with no attributes is not matched.
                     string pattern = @"<img\s[^>]*>(?:\s*?</img>)?";
-                    var result = Regex.Replace(html, pattern, string.Empty, RegexOptions.IgnoreCase);
-                    html = result;
+                    html = Regex.Replace(html, pattern, string.Empty, RegexOptions.IgnoreCase);
                 }
                 catch (Exception ex)
                 {
-                    _log.LogDebug("MailItemData.RemoveAllImageNotes error: " + ex.Message.ToString());
+                    _log.LogDebug("MailItemData.RemoveAllImageNotes error: " + ex.Message);
                 }
 
                 return html;
@@ -1059,7 +1043,7 @@ namespace ActOutlookAddIn
             }
             catch (Exception ex)
             {
-                Log.LogDebug("GetSenderEmail Fail:" + ex.Message.ToString() + ex.StackTrace);
+                Log.LogDebug("GetSenderEmail Fail:" + ex.Message + ex.StackTrace);
                 return new RecipientInfo();
             }
         }
@@ -1112,7 +1096,7 @@ namespace ActOutlookAddIn
                 }
                 catch (Exception ex)
                 { 
-                    Log.LogDebug("DeconstructAddressEntry: error" + ex.Message.ToString() + ex.StackTrace);
+                    Log.LogDebug("DeconstructAddressEntry: error" + ex.Message + ex.StackTrace);
                 }
             
 

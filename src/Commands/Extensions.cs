@@ -98,7 +98,7 @@ namespace ActOutlookAddIn.Commands
         /// </summary>
         public static string TruncateString(this string s, int length = 15)
         {
-            return length < s.Length ? $"{s.Substring(0, length).TrimEnd(new char[0])}..." : s;
+            return length < s.Length ? $"{s.Substring(0, length).TrimEnd()}..." : s;
         }
 
         /// <summary>

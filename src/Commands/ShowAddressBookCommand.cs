@@ -35,7 +35,7 @@ namespace ActOutlookAddIn.Commands
                 abvm.HideSelectors();
 
             var abd = new ActAddressBook(abvm);
-            bool? osrOK = abd.ShowDialog();
+            abd.ShowDialog();
 
             // Released only after the modal dialog is closed, since the view model holds the mail
             // while it is shown; the view model releases it unless OK already did.

@@ -93,13 +93,13 @@ namespace ActOutlookAddIn.Dialogs
             var groupService = ServiceContainer.Current.Get<IActDatabaseService>().ActiveDatabase.Groups;
             _groupsSearched = true;
             // Groups is bound to the view, so its items are added on the UI thread.
-            _UIDispatcher.Invoke((Action) (() =>
+            _UIDispatcher.Invoke(() =>
             {
                 foreach (var c in groupService.Groups)
                 {
                     Groups.Add(new GroupItem() {Name = c.Name, Id = c.Id});
                 }
-            }));
+            });
         }
 
         public GroupItem SelectedGroup

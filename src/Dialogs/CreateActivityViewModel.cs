@@ -206,7 +206,7 @@ namespace ActOutlookAddIn.Dialogs
             if (activities != null)
             {
                 // .Result blocks the constructor until the cache is built.
-                bool success = activities.BuildActivityTypeCache().Result;
+                activities.BuildActivityTypeCache().Wait();
                 List<ActivityType> types = activities.ActivityTypeCache;
                 if (types.Count > 0)
                 {
@@ -215,7 +215,7 @@ namespace ActOutlookAddIn.Dialogs
                     // taken as it is.
                     SelectedType = types[types.Count > 1 ? 1 : 0];
                 }
-                success = activities.BuildPriorityTypeCache().Result;
+                activities.BuildPriorityTypeCache().Wait();
                 PriorityTypes = new List<PriorityType>();
                 List<PriorityType> priorities = activities.PriorityTypeCache;
                 if (priorities.Count > 0)
@@ -223,8 +223,7 @@ namespace ActOutlookAddIn.Dialogs
                     PriorityTypes.AddRange(priorities);
                     // Preselects the priority whose Id is 2; if none has that Id, SelectedPriority
                     // stays null.
-                    PriorityType selectedPriority = PriorityTypes.FirstOrDefault((PriorityType p) => p.Id == 2 ? true : false);
-                    SelectedPriority = selectedPriority;
+                    SelectedPriority = PriorityTypes.FirstOrDefault(p => p.Id == 2);
                 }
             }
             // Order matters here. StartDate is set while StartTime is still null, so the cascade
@@ -295,7 +294,7 @@ namespace ActOutlookAddIn.Dialogs
                     vm.Selected.Add(c);
                 }
             }
-            bool ? result = dialog.ShowDialog();
+            dialog.ShowDialog();
             if (vm.Selected == null || vm.Selected.Count == 0) return;
             BindingList<Contact> selectedContacts = vm.Selected;
             if( selectedContacts != null)

@@ -57,8 +57,7 @@ namespace ActOutlookAddIn.Dialogs
 
 		private void lnkActHelpUrl_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
-			var help = lnkActHelpUrl.Text;
-            Process.Start(help);
+			Process.Start(lnkActHelpUrl.Text);
 		}
 
 		private void btnClose_Click(object sender, EventArgs e)

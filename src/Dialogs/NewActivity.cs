@@ -17,7 +17,7 @@ namespace ActOutlookAddIn.Dialogs
 	{
 		private WebBrowser WebBrowser;
 		#region vars
-		protected object flags = (object)0;
+		protected object flags = 0;
 		protected object targetFrame = string.Empty;
 		protected byte[] postData = null;
 		protected object headers = string.Empty;

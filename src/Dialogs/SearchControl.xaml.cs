@@ -35,7 +35,7 @@ namespace ActOutlookAddIn.Dialogs
 		{
 			_timer.Enabled = false;//to prevent restart, so stops just after 1 tick
 			//asyncronous delegates to allow UI thread
-			SearchButton.Dispatcher.BeginInvoke(new Action(InvokeSearch), new object[] { });
+			SearchButton.Dispatcher.BeginInvoke(new Action(InvokeSearch));
 		}
 
 		//only way to make UI element a ICommandSource is to control the body

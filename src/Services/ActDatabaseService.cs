@@ -50,9 +50,7 @@ namespace ActOutlookAddIn.Services
             {
                 // If none is marked primary this is null, and so is ActiveDatabase when nothing is
                 // activated.
-                var primaryDatabase = _servers.FirstOrDefault(s => s.IsPrimary);
-
-                return primaryDatabase;
+                return _servers.FirstOrDefault(s => s.IsPrimary);
             }
         }
 

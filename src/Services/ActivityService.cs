@@ -155,7 +155,7 @@ namespace ActOutlookAddIn.Services
                                 System.IO.FileMode.Open, System.IO.FileAccess.Read))
                             {
                                 // historyId is already set
-                                var attachmentsResponse = await _attachmentsClient.HistoryPostAsync(historyId,
+                                await _attachmentsClient.HistoryPostAsync(historyId,
                                     new FileParameter(stream, mailItemData.MSGFileName,
                                         "application/x-www-form-urlencoded")).ConfigureAwait(false);
                             }
@@ -324,11 +324,10 @@ namespace ActOutlookAddIn.Services
                 if (editAndCreate == AppointmentEditCreateOption.None)
                     return true;
 
-                var activityOccurrence = default(ActivityOccurrence);
                 var isUpdate = false;
                 // Matching on GlobalAppointmentID makes saving the same appointment again update
                 // its activity rather than add another.
-                activityOccurrence = GetActivityByExternalId(globalIdentifier);
+                var activityOccurrence = GetActivityByExternalId(globalIdentifier);
                 if (activityOccurrence != null)
                 {
                     isUpdate = true;
@@ -370,13 +369,12 @@ namespace ActOutlookAddIn.Services
 
                 if (editAndCreate == AppointmentEditCreateOption.EditAndCreate)
                 {
-                    bool? dlgResult = false;
-                    dlgResult = dlg.ShowDialog(true);
+                    bool? dlgResult = dlg.ShowDialog(true);
                     
                     // return if dialogResult == NO or ESCAPE
                     if (dlgResult.GetValueOrDefault() == false)
                         return true;
-                    ActOutlookAddIn.Commands.Extensions.InitializeFromVm(activityOccurrence, vm);
+                    activityOccurrence.InitializeFromVm(vm);
                 }
                 else
                 {

@@ -276,7 +276,7 @@ namespace ActOutlookAddIn.Services
                 {
                     try
                     {
-                        var r = primary.RefreshServerCache().Result;
+                        primary.RefreshServerCache().Wait();
                     }
                     catch (Exception ex)
                     {
@@ -332,7 +332,7 @@ namespace ActOutlookAddIn.Services
         /// </summary>
         public async Task<bool> RefreshServerCache(System.Threading.CancellationToken cancellationToken)
         {
-            var result = await _metadataClient.RefreshServerCache(cancellationToken);
+            await _metadataClient.RefreshServerCache(cancellationToken);
             return true;
         }
     }

@@ -113,7 +113,7 @@ namespace ActOutlookAddIn.Services
                 // for each setPreference
                 foreach (SystemPreference chgPreference in setPreferences)
                 {
-                    Preference preference = new Preference();
+                    Preference preference;
 
                     // Keys from setPreferences must already be in the upper-cased, trimmed form
                     // used by Preferences, or an existing one is posted as new.
