@@ -305,9 +305,8 @@ namespace ActOutlookAddIn
             IPreferenceService prefs = _database.Preferences;
 
             AppointmentEditCreateOption result = AppointmentEditCreateOption.EditAndCreate;
-            // With no stored value the string "1" is parsed, giving the member whose numeric value
-            // is 1.
-            string recOption = "1";
+            // With no stored value AutoCreate is parsed.
+            string recOption = AppointmentEditCreateOption.AutoCreate.ToString();
             if (prefs.Preferences.ContainsKey(optionKey))
             {
                 recOption = prefs.Preferences[optionKey].Value.ToString();

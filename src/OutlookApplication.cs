@@ -265,9 +265,9 @@ namespace ActOutlookAddIn
                 }
 
                 IPreferenceService preferences = ServiceContainer.Current.Get<IActDatabaseService>().PrimaryDatabase.Preferences;
-                // A zero option means no sent-mail history is recorded. The recording options are
+                // The None option means no sent-mail history is recorded. The recording options are
                 // refreshed first so the next send sees current preferences.
-                if (preferences.HistoryRecordOption == 0)
+                if (preferences.HistoryRecordOption == (int)HistoryEmailRecordingOption.None)
                 {
                     preferences.SetRecordingOptions();
                     Log.LogDebug("OutlookApplication_ItemSend: AASentHistoryType = None");
