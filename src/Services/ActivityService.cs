@@ -518,10 +518,10 @@ namespace ActOutlookAddIn.Services
                 // get the HistoryTypes and build the HistoryTypecache
                 foreach (var type in response.Result)
                 {
-                    var val = type.Name.ToUpper().Trim();
-                    if (!HistoryTypeCache.Keys.Contains(val))
+                    var key = type.Name.ToUpper().Trim();
+                    if (!HistoryTypeCache.Keys.Contains(key))
                     {
-                        HistoryTypeCache.Add(val, type);
+                        HistoryTypeCache.Add(key, type);
                     }
                 }
 
